@@ -1,6 +1,5 @@
 using UnityEditor;
 using Telnefen.Package.Tool;
-using Telnefen.Core.Asset; 
 using Telnefen.DIY;
 namespace Telnefen.Package
 {

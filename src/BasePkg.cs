@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Telnefen.Core.Asset;
-using Telnefen.Code.Logic;
 using Telnefen.Package.Tool;
 using Telnefen.DIY;
 using UnityEditor;

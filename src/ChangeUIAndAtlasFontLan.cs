@@ -1,4 +1,3 @@
-using Telnefen.Code.Logic;
 using System;
 using System.Collections.Generic;
 using Telnefen.Package.Tool;

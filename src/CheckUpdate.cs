@@ -4,8 +4,6 @@ using UnityEditor;
 using UnityEngine;
 using System.Diagnostics;
 using System.IO;
-using Telnefen.Core;
-using Telnefen.Code.Hotfix;
 using Debug = UnityEngine.Debug;
 
 namespace Telnefen.Package

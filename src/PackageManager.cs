@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System;
-using Telnefen.Core.Asset;
-using Telnefen.Code.Hotfix;
 using Telnefen.Package.Tool;
 using Telnefen.Package.Service;
 using Telnefen.DIY;
@@ -9,7 +7,6 @@ using Telnefen.DIY;
 using UnityEngine.Rendering;
 #endif
 using UnityEngine;
-using Telnefen.Code.Logic;
 using UnityEditor;
 using System.IO;
 using System.Text;

@@ -62,7 +62,7 @@ namespace Telnefen.Package
                 string propName = ShaderUtil.GetPropertyName(mat.shader, i);
                 if (propType == ShaderUtil.ShaderPropertyType.TexEnv)
                 {
-                    Texture tex = mat.GetTexture(propName);
+                    UnityEngine.Texture tex = mat.GetTexture(propName);
                     // With setTexNull set, each texture path is read before its slot is cleared,
                     // so the returned paths still reflect the textures that were assigned.
                     if (setTexNull)//设置为null.会清除材质中相关纹理等引用

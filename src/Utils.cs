@@ -17,7 +17,7 @@ namespace Telnefen.Package
         /// finds, so such files are dropped whenever exceptExt is set. exceptDir is a plain
         /// substring test and must use forward slashes.
         /// </summary>
-        public static List<string> GetFiles(string dir, string ext, SearchOption option
+        public static List<string> GetFiles(string dir, string ext, SearchOption option = SearchOption.AllDirectories
             ,string exceptExt=null,string exceptDir=null)
         {
             List<string> result = new List<string>();

@@ -275,7 +275,7 @@ namespace Telnefen.Package
                                 if (spt == ShaderUtil.ShaderPropertyType.TexEnv)
                                 {
                                     string name = ShaderUtil.GetPropertyName(tempShader, n);
-                                    Texture tex = tempMat.GetTexture(name);
+                                    UnityEngine.Texture tex = tempMat.GetTexture(name);
                                     if (tex != null)
                                     {
                                         string texPath = AssetDatabase.GetAssetPath(tex);

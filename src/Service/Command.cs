@@ -1,7 +1,6 @@
 using System;
 using System.Util;
 using System.Collections.Generic;
-using System.Communicate;
 using System.IO;
 using System.Text;
 using Telnefen.Package;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.IO;
-using Telnefen.Package.Zip.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
 
 namespace Telnefen.Package.Tool

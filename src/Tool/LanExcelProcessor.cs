@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Excel;
 using UnityEditor;
 using UnityEngine;
 
@@ -87,7 +86,7 @@ namespace Telnefen.Package.Tool
             }
         }
 
-        public static Dictionary<string, string> GetAllLanguage(int lan, bool isLauncher)
+        public static Dictionary<string, string> GetAllLanguage(int lan, bool isLauncher = false)
         {
             Initialize(false);
             if (!isLauncher)

@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using UnityEditor;
 using Package;
-using Telnefen.Code.Logic;
-using Telnefen.Core.Base;
 using Telnefen.Package.Service;
 
 namespace Telnefen.Package.Tool

@@ -3,7 +3,6 @@ using UnityEditor;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using Telnefen.Plugins.Common;
 
 namespace Telnefen.Package.Tool
 {

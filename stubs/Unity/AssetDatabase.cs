@@ -108,7 +108,8 @@ namespace UnityEditor
                 return null;
             GetGuid(path);
             obj = Import(path);
-            obj.name = Path.GetFileNameWithoutExtension(path);
+            if (string.IsNullOrEmpty(obj.name) || obj is GameObject)
+                obj.name = Path.GetFileNameWithoutExtension(path);
             Register(obj, path);
             return obj;
         }

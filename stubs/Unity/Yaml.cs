@@ -280,7 +280,7 @@ namespace UnityEditor
         {
             var lines = File.ReadAllLines(path).ToList();
             var doc = new YamlDocument { Lines = lines };
-            var clip = new AnimationClip { legacy = doc.Value("m_Legacy") == "1" };
+            var clip = new AnimationClip { legacy = doc.Value("m_Legacy") == "1", name = doc.Value("m_Name") };
             int section = lines.FindIndex(l => l.Trim() == "m_EditorCurves:");
             if (section < 0 || section + 1 >= lines.Count || !lines[section + 1].TrimStart().StartsWith("- "))
                 section = lines.FindIndex(l => l.Trim() == "m_FloatCurves:");

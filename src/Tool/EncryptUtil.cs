@@ -270,11 +270,11 @@ namespace Telnefen.Package.Tool
 
                     Stream data = file.GetInputStream(entryIndex);
                     byte[] buffer = Encrypt(data);
-                    // Every encoded entry goes through the same scratch file, and it is not
-                    // deleted afterwards.
-                    File.WriteAllBytes(tempDir, buffer);
+                    // Each encoded entry gets its own scratch file, since Add reads it only at
+                    // CommitUpdate; they are not deleted afterwards.
+                    File.WriteAllBytes(tempDir + i, buffer);
 
-                    file.Add(tempDir, encryptList[i]);
+                    file.Add(tempDir + i, encryptList[i]);
                 }
 
                 //其他文件替换

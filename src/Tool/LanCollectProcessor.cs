@@ -347,6 +347,12 @@ namespace Telnefen.Package.Tool
 
         public static void DoGameCode()
         {
+            bool writed = false;
+            writed |= _codeCollector.CheckDir(LanguageDefine.CLIENT_CODE_LOGIC, "*.cs", false);
+            if (writed)
+            {
+                LanExcelProcessor.SaveAsExcel();
+            }
         }
 
         public static void DoLauncherUI()

@@ -41,7 +41,7 @@ namespace Telnefen.Package
             base.BeforePackage();
             
             // Old .manifest files in the scene output folder are deleted before the build starts.
-            string dir = PkgConstDefine.GetSubResourceResPath(new string[] { "ResAll", "Assets/GameAssets/Resources", "Scene" });
+            string dir = PkgConstDefine.GetSubResourceResPath(new string[] { "ResAll", "GameAssets/Resources", "Scene" });
             if (Directory.Exists(dir))
             {
                 string[] manifests = Directory.GetFiles(dir, "*.manifest");

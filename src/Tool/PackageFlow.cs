@@ -466,12 +466,24 @@ namespace Telnefen.Package.Tool
     {
         public override void OnWork()
         {
-            Check();
+            if (!PackageParam.SkipCheckRes)
+                Check();
             base.OnWork();
         }
         public static void Check()
         {
-                 
+            foreach (var file in Utils.GetFiles(PkgConstDefine.C_RESOURCE_ROOT, "*", SearchOption.AllDirectories, PkgConstDefine.CommonExceptionEx, "/Temp"))
+            {
+                if (PackageOption.JustScanMD5)
+                    CheckRecorder.SaveRecorder(file);
+                else if (CheckRecorder.IsNeedCheck(file))
+                {
+                    PackageManager.SetProgressDis("资源有变动: " + file);
+                    CheckRecorder.SaveRecorder(file);
+                }
+            }
+            PackageOption.JustScanMD5 = false;
+            EditorUtility.ClearProgressBar();
         }
     }
 }

@@ -293,6 +293,7 @@ namespace Telnefen.Package
                 Debug.Log("there is no res to pkg, set packageState to finish!");
                 if (PackageState == PackageState.PackageRes)
                 {
+                    runExtraFunc();
                     if(!PackageOption.JustScanMD5)
                         PackageState = PackageState.ResFinish;
                     else

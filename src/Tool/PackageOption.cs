@@ -145,6 +145,8 @@ namespace Telnefen.Package.Tool
             PackageParam.SavePackageParam(param);
             LanExcelProcessor.Initialize(true);
             PackageLocker.CreateLockFile();
+            EditorApplication.update -= Update;
+            EditorApplication.update += Update;
             if (PackageParam.UseExistRes)
             {
                 Debug.Log("使用现有资源，不做代码编译和资源打包");

@@ -42,8 +42,7 @@ namespace Telnefen.Package.Tool
             if (IsExistParamTempFile())
             {
                 var str = GetParamTempFileContent();
-                ParsePackageParamFromTempFile(str);
-                return true;
+                return ParsePackageParamFromTempFile(str);
             }
 
             return false;

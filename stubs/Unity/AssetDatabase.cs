@@ -108,6 +108,8 @@ namespace UnityEditor
                 return null;
             GetGuid(path);
             obj = Import(path);
+            if (obj == null)
+                return null;
             if (string.IsNullOrEmpty(obj.name) || obj is GameObject)
                 obj.name = Path.GetFileNameWithoutExtension(path);
             Register(obj, path);
@@ -127,7 +129,7 @@ namespace UnityEditor
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
                 case ".prefab":
-                    return YamlScene.Read(path).Roots.FirstOrDefault() ?? new GameObject();
+                    return YamlScene.Read(path).Roots.FirstOrDefault();
                 case ".mat":
                     return YamlAssets.ReadMaterial(path);
                 case ".shader":

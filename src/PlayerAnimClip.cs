@@ -93,6 +93,8 @@ namespace Telnefen.Package
                         // Clips given by their output path are mapped back to the raw source path,
                         // so both locations lead to the same source clip.
                         oneAnim = oneAnim.Replace("Assets/GameAssets/Resources/Animation/player/player_", "Assets/GameAssets/RawResources/player/player_");
+                        // The saved clip carries its folder's name in front ("player_0_run"); the source is "run".
+                        oneAnim = System.Text.RegularExpressions.Regex.Replace(oneAnim, @"/(player_\d+)/animation/\1_([^/]+)$", "/$1/animation/$2");
                         string dir = oneAnim.Substring(0, oneAnim.LastIndexOf("/"));
                         if (dir.EndsWith("/animation"))
                         {

@@ -953,7 +953,7 @@ namespace Telnefen.Package
                 {
                     prefablist.Add(resFileList[i]);
                 }
-                else if (resFileList[i].IndexOf("Resources/Timeline") > 0)
+                else if (resFileList[i].IndexOf("Resources/TimeLine") > 0)
                 {
                     PackageManager.AddResource(new TimeLine(resFileList[i]));
                 }

@@ -295,9 +295,9 @@ namespace PackageTool.Tests
             Anim(Raw + "player/player_0/animation/run.anim", RunCurves);
             string ui = File1(Res + "Texture/UI/CH/bg.png"), plain = File1(Res + "Config/a.txt");
             File1(Res + "Config/Tool.cs");
-            string factory = Go(Res + "Shader/ShaderFactory.prefab"), fx = Go(Res + "VFX/fx.prefab");
+            string factory = Go(Res + "Shader/ShaderFactory.prefab"), fx = Go(Res + "VFX/fx.prefab"), intro = Go(Res + "TimeLine/intro.prefab");
             File1(Res + "Shader/a.shader", "Shader \"A\" { }");
-            Selection.objects = new[] { Res + "Prefab", Raw + "player/player_0/animation/run.anim", ui, Res + "Config", factory, fx, Res + "Shader/a.shader" }
+            Selection.objects = new[] { Res + "Prefab", Raw + "player/player_0/animation/run.anim", ui, Res + "Config", factory, fx, intro, Res + "Shader/a.shader" }
                 .Select(AssetDatabase.LoadMainAssetAtPath).ToArray();
 
             Menu("PackageTool/打包选中的资源/EN");
@@ -311,7 +311,8 @@ namespace PackageTool.Tests
             Assert.Equal(new[] { plain }, Bundle(plain));
             Assert.Equal(new[] { factory }, Bundle(factory));
             Assert.Equal(new[] { Res + "VFX/Temp/fx_ScriptableObject.asset" }, Bundle(fx));
-            Assert.Equal(6, AllBundles().Length);
+            Assert.Equal(new[] { Res + "TimeLine/Temp/intro_ScriptableObject.asset" }, Bundle(intro));
+            Assert.Equal(7, AllBundles().Length);
         }
 
         // ---- job 8: a list file of changed paths ----

@@ -48,21 +48,7 @@ namespace PackageTool.Tests
 
         private static string Menu(string path)
         {
-            var method = typeof(PackageManager).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Single(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == path));
-            var output = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                method.Invoke(null, null);
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return output.ToString();
+            return Workspace.Captured(() => Workspace.Menu(path));
         }
 
         private static Dictionary<string, string> Sheet(int lan = 0)

@@ -55,13 +55,6 @@ namespace PackageTool.Tests
 
         // ---- helpers ----
 
-        private static void Menu(string path)
-        {
-            typeof(PackageManager).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Single(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == path)).Invoke(null, null);
-        }
-
         private static void Run()
         {
             for (int i = 0; i < 500 && EditorApplication.update != null; i++)
@@ -69,14 +62,6 @@ namespace PackageTool.Tests
             Assert.Null(EditorApplication.update);
         }
 
-        private static string Captured(Action action)
-        {
-            var old = Console.Out;
-            var text = new StringWriter();
-            Console.SetOut(text);
-            try { action(); } finally { Console.SetOut(old); }
-            return text.ToString();
-        }
 
         /// <summary>The bundle the asset leaves (PackageUtils.GetSavePath) and the assets it holds, or null when there is none.</summary>
         private static string[] Bundle(string asset)
@@ -156,7 +141,7 @@ namespace PackageTool.Tests
             Anim(Raw + "player/player_1/animation/idle.anim", "m_LocalPosition.y|Bip|4|0:0,1:2");
             Anim(Raw + "player/player_3/animation/lost.anim", "m_LocalPosition.y|Bip|4|0:0,1:2");
 
-            Menu("PackageTool/打包玩家动作");
+            Workspace.Menu("PackageTool/打包玩家动作");
             Run();
 
             string out0 = Res + "Animation/player/player_0/animation/";
@@ -203,7 +188,7 @@ namespace PackageTool.Tests
 
             Register.SetBuildTarget(BuildTarget.StandaloneWindows);
             Assert.Equal((int)BuildTarget.StandaloneWindows, PlayerPrefs.GetInt("BuildTarget", 0));
-            Menu("PackageTool/打包玩家动作");
+            Workspace.Menu("PackageTool/打包玩家动作");
             Run();
             PackageManager.AddResource(Texture.CreateIns(new List<string> { variant, common, other, plain }));
             PackageManager.Start();
@@ -231,9 +216,9 @@ namespace PackageTool.Tests
             string word = File1(Raw + "vfx/fxresources/texture/local/en/word.png");
             File1(Raw + "vfx/fxresources/texture/local/ch/word.png");
 
-            Menu("PackageTool/打包Texture/EN");
+            Workspace.Menu("PackageTool/打包Texture/EN");
             Run();
-            Menu("PackageTool/打包VFXTexture/EN");
+            Workspace.Menu("PackageTool/打包VFXTexture/EN");
             Run();
 
             Assert.Equal(new[] { icon }, Bundle(icon));
@@ -256,11 +241,11 @@ namespace PackageTool.Tests
             File1(Res + "Prefab/Role/broken.prefab", "not a prefab");
             File1(Res + "VFX/fx_bad.prefab", "not a prefab");
 
-            string log = Captured(() =>
+            string log = Workspace.Captured(() =>
             {
                 foreach (var job in new[] { "模型", "VFX", "TimeLine", "Shader" })
                 {
-                    Menu("PackageTool/打包" + job);
+                    Workspace.Menu("PackageTool/打包" + job);
                     Run();
                 }
             });
@@ -287,7 +272,7 @@ namespace PackageTool.Tests
         {
             var checkedUI = new List<string>();
             Register.NewCheckUITexture = f => { checkedUI.Add(f); return true; };
-            Menu("PackageTool/打包选中的资源/CH");
+            Workspace.Menu("PackageTool/打包选中的资源/CH");
             Run();
             Assert.Empty(AllBundles());
 
@@ -300,7 +285,7 @@ namespace PackageTool.Tests
             Selection.objects = new[] { Res + "Prefab", Raw + "player/player_0/animation/run.anim", ui, Res + "Config", factory, fx, intro, Res + "Shader/a.shader" }
                 .Select(AssetDatabase.LoadMainAssetAtPath).ToArray();
 
-            Menu("PackageTool/打包选中的资源/EN");
+            Workspace.Menu("PackageTool/打包选中的资源/EN");
             Run();
 
             string clip = Res + "Animation/player/player_0/animation/player_0_run.anim";
@@ -332,12 +317,12 @@ namespace PackageTool.Tests
                 root + Res + "Config/c.bytes", root + Raw + "uinew/Local/CH/Atlas/Bag_icon01.png", "D:/proj/Gamedata/Other/x.xlsx",
             });
 
-            string log = Captured(() =>
+            string log = Workspace.Captured(() =>
             {
-                Menu("PackageTool/打包选择一个列表文件/CH");
+                Workspace.Menu("PackageTool/打包选择一个列表文件/CH");
                 Run();
                 EditorUtility.NextOpenFilePath = Path.GetFullPath("../list.txt");
-                Menu("PackageTool/打包选择一个列表文件/CH");
+                Workspace.Menu("PackageTool/打包选择一个列表文件/CH");
                 Run();
             });
 
@@ -355,7 +340,7 @@ namespace PackageTool.Tests
                 File.WriteAllLines("../list.txt", new[] { line });
                 PackageLocker.WritePkgProgress<CodeAndDllPackage>();
                 EditorUtility.NextOpenFilePath = Path.GetFullPath("../list.txt");
-                Assert.Contains("开始需要打代码", Captured(() => { Menu("PackageTool/打包选择一个列表文件/CH"); Run(); }));
+                Assert.Contains("开始需要打代码", Workspace.Captured(() => { Workspace.Menu("PackageTool/打包选择一个列表文件/CH"); Run(); }));
             }
         }
 

@@ -46,10 +46,7 @@ namespace PackageTool.Tests
         /// <summary>Invokes the [MenuItem] method with that path, then ticks the update loop until the packing queue is done.</summary>
         private static void Menu(string path)
         {
-            var method = typeof(PackageManager).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Single(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == path));
-            method.Invoke(null, null);
+            Workspace.Menu(path);
             RunQueue();
         }
 

@@ -23,12 +23,6 @@ namespace PackageTool.Tests
             _ws.Dispose();
         }
 
-        private static void Menu(string path)
-        {
-            typeof(PacakgeToolMenuItem).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                .Single(m => m.GetCustomAttribute<MenuItem>()?.menuItem == path).Invoke(null, null);
-        }
-
         private string Asset(string path, string text, string meta)
         {
             _ws.Write(path + ".meta", meta);
@@ -55,10 +49,10 @@ namespace PackageTool.Tests
             string c = Asset(Res + "Sound/c.ogg", "c", "fileFormatVersion: 2\nguid: " + UnityYaml.Guid("c1") + "\ntimeCreated: 1\n");
             _ws.Write(Res + "Config/code.cs", "class A {}");
 
-            Menu("PackageTool/资源检查/刷新所有资源的MD5");
+            Workspace.Menu("PackageTool/资源检查/刷新所有资源的MD5");
             Assert.False(PackageOption.JustScanMD5);
             Assert.Empty(Reported());
-            Menu("PackageTool/资源检查/检查所有资源");
+            Workspace.Menu("PackageTool/资源检查/检查所有资源");
             Assert.Empty(Reported());
 
             File.WriteAllText(a, "a2");
@@ -66,10 +60,10 @@ namespace PackageTool.Tests
             File.WriteAllText(c + ".meta", "fileFormatVersion: 2\nguid: " + UnityYaml.Guid("c1") + "\ntimeCreated: 2\n");
             _ws.Write(Res + "Prefab/Temp/new.prefab", "new");
             _ws.Write(Res + "Config/code2.cs", "class B {}");
-            Menu("PackageTool/资源检查/检查所有资源");
+            Workspace.Menu("PackageTool/资源检查/检查所有资源");
             Assert.Equal(new[] { a, b }, Reported());
 
-            Menu("PackageTool/资源检查/检查所有资源");
+            Workspace.Menu("PackageTool/资源检查/检查所有资源");
             Assert.Empty(Reported());
         }
 

@@ -20,11 +20,9 @@ namespace PackageTool.Tests
 
         private static void Menu(string path)
         {
-            MethodInfo method = typeof(PacakgeToolMenuItem).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                .Single(m => m.GetCustomAttribute<MenuItem>()?.menuItem == path);
             try
             {
-                method.Invoke(null, null);
+                Workspace.Menu(path);
             }
             finally
             {
@@ -258,36 +256,18 @@ namespace PackageTool.Tests
             UnityYaml.Hierarchy("Assets/GameAssets/ExportResources/Scene/s1.unity", UnityYaml.Guid("83"), "Ground:" + legacy, "Tree:" + ok, "Tree/Leaf:" + transparent);
         }
 
-        private static string Captured(Action action)
-        {
-            var old = Console.Out;
-            var text = new StringWriter();
-            Console.SetOut(text);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return text.ToString();
-        }
-
         [Fact]
         public void VfxTextureCheckListsTexturesOutsideFxresourcesWithTheirNodes()
         {
             // As the editor host does, the command stand-ins (explorer.exe) come first on PATH.
-            string dir = AppContext.BaseDirectory, path = Environment.GetEnvironmentVariable("PATH");
-            while (!File.Exists(Path.Combine(dir, "stubs", "bin", "explorer.exe")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + ":" + path);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            EditorHost.Program.SetUpPath();
             try
             {
                 using (var ws = new Workspace())
                 {
                     Project();
-                    string log = Captured(() => Menu("Selrifen/ArtChecker/检查特效引用贴图的路径"));
+                    string log = Workspace.Captured(() => Menu("Selrifen/ArtChecker/检查特效引用贴图的路径"));
 
                     Assert.Equal(new[]
                     {
@@ -303,7 +283,7 @@ namespace PackageTool.Tests
                     UnityYaml.Material("Assets/ok.mat", UnityYaml.Guid("51"), UnityYaml.Guid("61"), "_MainTex=" + UnityYaml.Guid("71"));
                     UnityYaml.Hierarchy(Vfx + "fx2.prefab", UnityYaml.Guid("81"), "Root:" + UnityYaml.Guid("61"));
 
-                    string log = Captured(() => Menu("Selrifen/ArtChecker/检查特效引用贴图的路径"));
+                    string log = Workspace.Captured(() => Menu("Selrifen/ArtChecker/检查特效引用贴图的路径"));
 
                     Assert.Contains("检查完成，路径都有效", log);
                     Assert.False(Directory.Exists("../CheckVfxTexPath"));

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using Telnefen.Package;
+using UnityEditor;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +34,31 @@ namespace PackageTool.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(relativePath)));
             File.WriteAllText(relativePath, text);
             return relativePath;
+        }
+
+        /// <summary>Invokes the tool's [MenuItem] method with that path, as the editor does.</summary>
+        public static void Menu(string path)
+        {
+            typeof(PackageManager).Assembly.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                .Single(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == path)).Invoke(null, null);
+        }
+
+        /// <summary>What the action printed (the stand-in's log).</summary>
+        public static string Captured(Action action)
+        {
+            var old = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(old);
+            }
+            return text.ToString();
         }
 
         public void Dispose()

@@ -61,15 +61,7 @@ namespace UnityEditor
 
         internal static string ReadMetaValue(string metaPath, string key)
         {
-            if (!File.Exists(metaPath))
-                return null;
-            foreach (var line in File.ReadLines(metaPath))
-            {
-                string trimmed = line.Trim();
-                if (trimmed.StartsWith(key + ":"))
-                    return trimmed.Substring(key.Length + 1).Trim();
-            }
-            return null;
+            return File.Exists(metaPath) ? new YamlDocument { Lines = File.ReadAllLines(metaPath).ToList() }.Value(key) : null;
         }
 
         internal static void WriteMetaValue(string metaPath, string key, string value)

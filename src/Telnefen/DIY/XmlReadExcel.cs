@@ -34,12 +34,8 @@ namespace Telnefen.DIY
 			{
 				Dictionary<string, XmlElement> rels = ReadWorkbookRels(zip);
 				_sheetEntry = FindFirstSheet(zip, rels);
-				_shareEntry = "xl/sharedStrings.xml";
-				foreach (XmlElement rel in rels.Values)
-				{
-					if (rel.GetAttribute("Type").EndsWith("/sharedStrings"))
-						_shareEntry = EntryName(rel.GetAttribute("Target"));
-				}
+				XmlElement shareRel = SharedStringsRel(rels);
+				_shareEntry = shareRel != null ? EntryName(shareRel.GetAttribute("Target")) : "xl/sharedStrings.xml";
 
 				ZipArchiveEntry shareEntry = zip.GetEntry(_shareEntry);
 				if (shareEntry != null)
@@ -152,11 +148,8 @@ namespace Telnefen.DIY
 			}
 
 			Dictionary<string, XmlElement> rels = ReadWorkbookRels(zip);
-			foreach (XmlElement rel in rels.Values)
-			{
-				if (rel.GetAttribute("Type").EndsWith("/sharedStrings"))
-					return;
-			}
+			if (SharedStringsRel(rels) != null)
+				return;
 			ZipArchiveEntry relsEntry = zip.GetEntry(WorkbookRelsEntry);
 			XmlDocument relsDoc;
 			if (relsEntry != null)
@@ -272,6 +265,18 @@ namespace Telnefen.DIY
 					rels[rel.GetAttribute("Id")] = rel;
 			}
 			return rels;
+		}
+
+		// The last relationship of the workbook to its shared string table, or null.
+		private static XmlElement SharedStringsRel(Dictionary<string, XmlElement> rels)
+		{
+			XmlElement found = null;
+			foreach (XmlElement rel in rels.Values)
+			{
+				if (rel.GetAttribute("Type").EndsWith("/sharedStrings"))
+					found = rel;
+			}
+			return found;
 		}
 
 		private static string FindFirstSheet(ZipArchive zip, Dictionary<string, XmlElement> rels)

@@ -107,22 +107,14 @@ namespace PackageTool.Tests
         /// <summary>Draws the window once with the given toggles flipped and button pressed, and returns what it logged.</summary>
         private static string Draw(EditorWindow window, string button, params string[] toggles)
         {
-            var output = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
+            return Workspace.Captured(() =>
             {
                 ImGuiScript.BeginDraw();
                 ImGuiScript.Toggles.AddRange(toggles);
                 ImGuiScript.Clicks.Add(button);
                 window.Invoke("OnGUI");
                 ImGuiScript.EndDraw();
-            }
-            finally
-            {
-                Console.SetOut(output);
-            }
-            return log.ToString();
+            });
         }
 
         /// <summary>A tiny SDK-style ../Core/Runtime/SelrifenCore.sln of the four projects the build rewrites.</summary>

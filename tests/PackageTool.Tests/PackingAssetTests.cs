@@ -63,14 +63,9 @@ namespace PackageTool.Tests
         }
 
 
-        /// <summary>The bundle the asset leaves (PackageUtils.GetSavePath) and the assets it holds, or null when there is none.</summary>
         private static string[] Bundle(string asset)
         {
-            string path = PackageUtils.GetSavePath(PackageUtils.FormatAssetPath(asset), BasePkg.OutPath);
-            if (!File.Exists(path))
-                return null;
-            using (var zip = ZipFile.OpenRead(path))
-                return zip.Entries.Select(e => e.FullName).ToArray();
+            return Workspace.Bundle(asset);
         }
 
         private static string Manifest(string asset)

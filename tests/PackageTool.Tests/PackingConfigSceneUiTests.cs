@@ -57,18 +57,16 @@ namespace PackageTool.Tests
             Assert.Empty(PackageManager.PkgQueue);
         }
 
-        /// <summary>The bundle of an asset at the path PackageUtils.GetSavePath gives, with the files it holds.</summary>
         private static string[] Bundle(string asset)
         {
-            string path = PackageUtils.GetSavePath(PackageUtils.FormatAssetPath(asset), BasePkg.OutPath);
-            Assert.True(File.Exists(path), "no bundle " + path);
-            using (var zip = ZipFile.OpenRead(path))
-                return zip.Entries.Select(e => e.FullName).ToArray();
+            var entries = Workspace.Bundle(asset);
+            Assert.True(entries != null, "no bundle for " + asset);
+            return entries;
         }
 
         private static bool HasBundle(string asset)
         {
-            return File.Exists(PackageUtils.GetSavePath(PackageUtils.FormatAssetPath(asset), BasePkg.OutPath));
+            return Workspace.Bundle(asset) != null;
         }
 
         private static string Prefab(string path, string guid)

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using Telnefen.DIY;
 using Telnefen.Package;
 using UnityEditor;
 using Xunit;
@@ -59,6 +61,16 @@ namespace PackageTool.Tests
                 Console.SetOut(old);
             }
             return text.ToString();
+        }
+
+        /// <summary>The bundle the asset leaves (PackageUtils.GetSavePath) and the assets it holds, or null when there is none.</summary>
+        public static string[] Bundle(string asset)
+        {
+            string path = PackageUtils.GetSavePath(PackageUtils.FormatAssetPath(asset), BasePkg.OutPath);
+            if (!File.Exists(path))
+                return null;
+            using (var zip = ZipFile.OpenRead(path))
+                return zip.Entries.Select(e => e.FullName).ToArray();
         }
 
         public void Dispose()

@@ -63,11 +63,6 @@ namespace UnityEngine
             return index;
         }
 
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
         public int MoveKey(int index, Keyframe key)
         {
             _keys.RemoveAt(index);
@@ -93,8 +88,6 @@ namespace UnityEngine
 
         public bool legacy { get; set; }
 
-        public float frameRate { get; set; } = 60;
-
         public float length
         {
             get { return _curves.Count == 0 ? 0 : _curves.Max(c => c.curve.length == 0 ? 0 : c.curve[c.curve.length - 1].time); }
@@ -114,7 +107,7 @@ namespace UnityEngine
 
         internal override Object CloneObject()
         {
-            var copy = new AnimationClip { legacy = legacy, frameRate = frameRate };
+            var copy = new AnimationClip { legacy = legacy };
             foreach (var c in _curves)
                 copy.SetCurve(c.path, c.type, c.propertyName, new AnimationCurve(c.curve.keys));
             return copy;

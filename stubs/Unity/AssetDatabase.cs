@@ -180,21 +180,11 @@ namespace UnityEditor
 
         public static string[] GetDependencies(string pathName)
         {
-            return GetDependencies(new[] { pathName }, true);
+            return GetDependencies(new[] { pathName });
         }
 
-        public static string[] GetDependencies(string pathName, bool recursive)
-        {
-            return GetDependencies(new[] { pathName }, recursive);
-        }
-
+        /// <summary>The paths themselves and, recursively, the assets their YAML references by guid.</summary>
         public static string[] GetDependencies(string[] pathNames)
-        {
-            return GetDependencies(pathNames, true);
-        }
-
-        /// <summary>The paths themselves and the assets their YAML references by guid.</summary>
-        public static string[] GetDependencies(string[] pathNames, bool recursive)
         {
             var result = new List<string>();
             var pending = new Queue<string>(pathNames.Select(Normalize));
@@ -205,8 +195,6 @@ namespace UnityEditor
                     continue;
                 result.Add(path);
                 if (!File.Exists(path) || !YamlAssets.IsText(path))
-                    continue;
-                if (!recursive && result.Count > pathNames.Length)
                     continue;
                 foreach (Match m in GuidRef.Matches(File.ReadAllText(path)))
                 {

@@ -18,11 +18,7 @@ namespace UnityEditor
         public bool validate;
         public int priority;
 
-        public MenuItem(string itemName) : this(itemName, false)
-        {
-        }
-
-        public MenuItem(string itemName, bool isValidateFunction) : this(itemName, isValidateFunction, 1000)
+        public MenuItem(string itemName) : this(itemName, false, 1000)
         {
         }
 
@@ -41,7 +37,6 @@ namespace UnityEditor
         private static readonly Dictionary<Type, EditorWindow> _instances = new Dictionary<Type, EditorWindow>();
 
         public Vector2 maxSize { get; set; }
-        public Vector2 minSize { get; set; }
         public string title { get; set; }
 
         public static T GetWindow<T>() where T : EditorWindow, new()
@@ -122,11 +117,6 @@ namespace UnityEditor
 
         public static bool DisplayDialog(string title, string message, string ok)
         {
-            return DisplayDialog(title, message, ok, "");
-        }
-
-        public static bool DisplayDialog(string title, string message, string ok, string cancel)
-        {
             Console.WriteLine("[Dialog] " + title + ": " + message);
             return true;
         }
@@ -170,11 +160,9 @@ namespace UnityEditor
     public enum BuildTarget
     {
         NoTarget = -2,
-        StandaloneOSX = 2,
         StandaloneWindows = 5,
         iOS = 9,
         Android = 13,
-        StandaloneWindows64 = 19,
         WebGL = 20,
     }
 
@@ -182,10 +170,7 @@ namespace UnityEditor
     public enum BuildAssetBundleOptions
     {
         None = 0,
-        UncompressedAssetBundle = 1,
-        DisableWriteTypeTree = 8,
         DeterministicAssetBundle = 16,
-        ForceRebuildAssetBundle = 32,
         ChunkBasedCompression = 256,
     }
 
@@ -194,7 +179,6 @@ namespace UnityEditor
         public string assetBundleName;
         public string assetBundleVariant;
         public string[] assetNames;
-        public string[] addressableNames;
     }
 
     [Flags]
@@ -203,7 +187,6 @@ namespace UnityEditor
         Default = 0,
         ForceUpdate = 1,
         ForceSynchronousImport = 8,
-        ImportRecursive = 256,
     }
 
     public static class BuildPipeline
@@ -240,7 +223,7 @@ namespace UnityEditor
                 using (var zip = ZipFile.Open(bundlePath, ZipArchiveMode.Create))
                 {
                     foreach (var asset in build.assetNames)
-                        zip.CreateEntryFromFile(asset, asset.Replace('\\', '/'), (assetBundleOptions & BuildAssetBundleOptions.UncompressedAssetBundle) != 0 ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+                        zip.CreateEntryFromFile(asset, asset.Replace('\\', '/'));
                 }
                 var manifest = new StringBuilder();
                 manifest.AppendLine("ManifestFileVersion: 0");
@@ -256,7 +239,7 @@ namespace UnityEditor
             string folderBundle = Path.Combine(outputPath, folderName);
             File.WriteAllText(folderBundle, string.Join("\n", names));
             File.WriteAllText(folderBundle + ".manifest", "ManifestFileVersion: 0\nAssetBundleManifest:\n" + string.Concat(names.Select(n => "- " + n + "\n")));
-            return new AssetBundleManifest { name = folderName, _bundles = names.ToArray() };
+            return new AssetBundleManifest { name = folderName };
         }
     }
 
@@ -264,7 +247,6 @@ namespace UnityEditor
     {
         private string _metaPath;
 
-        public string assetPath { get; private set; }
         public string assetBundleName { get; set; }
         public string assetBundleVariant { get; set; }
 
@@ -274,7 +256,7 @@ namespace UnityEditor
             if (!File.Exists(path) && !Directory.Exists(path))
                 return null;
             AssetDatabase.GetGuid(path);
-            var importer = new AssetImporter { assetPath = path, _metaPath = path + ".meta", name = Path.GetFileName(path) };
+            var importer = new AssetImporter { _metaPath = path + ".meta", name = Path.GetFileName(path) };
             importer.assetBundleName = AssetDatabase.ReadMetaValue(importer._metaPath, "assetBundleName");
             importer.assetBundleVariant = AssetDatabase.ReadMetaValue(importer._metaPath, "assetBundleVariant");
             return importer;

@@ -77,11 +77,6 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            DestroyImmediate(obj);
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return SceneManagement.SceneManager.ActiveObjects().OfType<T>().ToArray();
@@ -91,10 +86,6 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {
@@ -107,19 +98,9 @@ namespace UnityEngine
             get { return (Transform)_components[0]; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public Component GetComponent(Type type)
         {
             return _components.FirstOrDefault(c => type.IsInstanceOfType(c) && c != null);
-        }
-
-        public T GetComponent<T>() where T : Component
-        {
-            return (T)GetComponent(typeof(T));
         }
 
         public Component AddComponent(Type type)
@@ -197,23 +178,9 @@ namespace UnityEngine
             get { return gameObject.name; }
             set { gameObject.name = value; }
         }
-
-        public Component GetComponent(Type type)
-        {
-            return gameObject.GetComponent(type);
-        }
-
-        public T GetComponent<T>() where T : Component
-        {
-            return gameObject.GetComponent<T>();
-        }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -233,16 +200,6 @@ namespace UnityEngine
                 if (value != null)
                     value._children.Add(this);
             }
-        }
-
-        public int childCount
-        {
-            get { return _children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return _children[index];
         }
     }
 
@@ -299,18 +256,8 @@ namespace UnityEngine
     {
     }
 
-    public class TextAsset : Object
-    {
-    }
-
     public class AssetBundleManifest : Object
     {
-        internal string[] _bundles;
-
-        public string[] GetAllAssetBundles()
-        {
-            return _bundles;
-        }
     }
 
     public class AsyncOperation
@@ -421,10 +368,7 @@ namespace UnityEngine
     public enum RuntimePlatform
     {
         OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
         WindowsEditor = 7,
-        LinuxPlayer = 13,
         LinuxEditor = 16,
     }
 
@@ -446,11 +390,6 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             QuitCode = exitCode;
-        }
-
-        public static void Quit()
-        {
-            Quit(0);
         }
     }
 
@@ -500,14 +439,7 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8,
     }
 }
 

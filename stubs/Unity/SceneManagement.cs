@@ -10,21 +10,6 @@ namespace UnityEngine.SceneManagement
     {
         internal YamlScene _data;
 
-        public string path
-        {
-            get { return _data == null ? "" : _data.Path; }
-        }
-
-        public string name
-        {
-            get { return System.IO.Path.GetFileNameWithoutExtension(path); }
-        }
-
-        public bool IsValid()
-        {
-            return _data != null;
-        }
-
         public GameObject[] GetRootGameObjects()
         {
             return _data == null ? new GameObject[0] : _data.Roots.Where(g => g != null).ToArray();
@@ -52,21 +37,9 @@ namespace UnityEditor.SceneManagement
     using UnityEngine;
     using UnityEngine.SceneManagement;
 
-    public enum OpenSceneMode
-    {
-        Single = 0,
-        Additive = 1,
-        AdditiveWithoutLoading = 2,
-    }
-
     public static class EditorSceneManager
     {
         public static Scene OpenScene(string scenePath)
-        {
-            return OpenScene(scenePath, OpenSceneMode.Single);
-        }
-
-        public static Scene OpenScene(string scenePath, OpenSceneMode mode)
         {
             SceneManager.Active = new Scene { _data = YamlScene.Read(scenePath.Replace('\\', '/')) };
             return SceneManager.Active;

@@ -235,6 +235,7 @@ namespace Telnefen.Package
         public static void Reset()
         {
             PkgQueue.Clear();
+            s_curentBP = null;
             if (ExtraFuncDic != null) { ExtraFuncDic.Clear(); }
 
             if (LanguageList != null)

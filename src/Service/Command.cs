@@ -67,7 +67,10 @@ namespace Telnefen.Package.Service
         {
             Debug.LogError("执行中断操作");
             PackageManager.Reset();
-            PackageLocker.CloseLockFile(false);   //终止操作时关闭打包锁
+            PackageManager.PackageState = PackageState.None;
+            SingleTon<PackageFlowManager>.Instance.Clear();
+            SingleTon<PackageFlowManager>.Instance.MoveNext();
+            PackageLocker.CloseLockFile(true);   //终止操作时关闭打包锁
             string str = null;
             str = str.Substring(0, 1);
             return str;

@@ -137,10 +137,12 @@ namespace Telnefen.Package.Tool
                     break;
                 }
             }
-            // Application.Quit does not return from this method, so the code below still runs with
-            // an empty param.
+            // Application.Quit does not stop this method, so it returns right after.
             if (string.IsNullOrEmpty(param))
+            {
                 Application.Quit(-1);
+                return;
+            }
 
             PackageParam.SavePackageParam(param);
             LanExcelProcessor.Initialize(true);

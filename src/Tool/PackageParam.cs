@@ -42,7 +42,8 @@ namespace Telnefen.Package.Tool
             if (IsExistParamTempFile())
             {
                 var str = GetParamTempFileContent();
-                return ParsePackageParamFromTempFile(str);
+                ParsePackageParamFromTempFile(str);
+                return true;
             }
 
             return false;

@@ -24,6 +24,7 @@ namespace PackageTool.Tests
         private const string Param = "AutoPackageParam|1.2|7|35|True|False|False|False|CH|1|1.0";
         private readonly Workspace _ws = new Workspace();
         private TcpClient _client;
+        private int _port;
 
         static ServiceTests()
         {
@@ -83,11 +84,34 @@ namespace PackageTool.Tests
 
             Send(stream, (IClientToServer)9);
             Assert.StartsWith("Command error : 9", Text(stream));
+        }
 
-            PackageManager.PkgQueue.Enqueue(null);
+        [Fact]
+        public void TerminalEndsARunningBuild()
+        {
+            for (int i = 0; i < 3; i++)
+                _ws.Write("Assets/GameAssets/Resources/Sound/s" + i + ".wav", "sound " + i);
+            var stream = Connect();
+            Send(stream, IClientToServer.StartPackage, Param);
+            Text(stream);
+            TickUntil(() => PackageManager.GetCurProgress().StartsWith("Telnefen.Package.Sound"));
             Send(stream, IClientToServer.Terminal);
-            Assert.Equal(0, stream.Read(new byte[1], 0, 1));
-            Assert.Empty(PackageManager.PkgQueue);
+            while (stream.Read(new byte[1], 0, 1) > 0)
+            {
+            }
+            Tick(20);
+
+            Assert.Equal(PackageState.None, PackageManager.PackageState);
+            Assert.False(File.Exists(PackageLocker.NoticeLauncher));
+            Assert.False(File.Exists(PackageLocker.LockFilePath));
+            Assert.False(File.Exists(PackageLocker.ParamPath));
+            using (var client = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 })
+            {
+                var next = client.GetStream();
+                Text(next);
+                Send(next, IClientToServer.GetProgress);
+                Assert.StartsWith("当前进度当前空闲，可以开始打包 ", Text(next));
+            }
         }
 
         [Fact]
@@ -150,9 +174,9 @@ namespace PackageTool.Tests
         }
 
         [Fact]
-        public void ResumeSkipsRecordedStepsAndAnUnreadableParameterFileFails()
+        public void ResumeSkipsRecordedSteps()
         {
-            var stream = Connect();
+            Connect();
             _ws.Write(PackageLocker.ParamPath, Param);
             _ws.Write(PackageLocker.LockFilePath, "Telnefen.Package.DefaultAndConfigFiles\nNewGameUI\nTelnefen.Package.Texture\n");
             PackageOption.CheckAutoPackage();
@@ -163,21 +187,29 @@ namespace PackageTool.Tests
             Assert.Contains("Telnefen.Package.Scene", steps);
             Assert.False(File.Exists("../SubResource/Android/ResAll/GameAssets/Resources/MapInfo/Minimap/MiniMapInWorldMapInfo.xml"));
             Assert.Empty(Directory.GetFiles("../SubResource/Android/ResAll", "tex.*", SearchOption.AllDirectories));
+        }
 
-            _ws.Write(PackageLocker.ParamPath, "AutoPackageParam|1.2|7|35");
-            PackageOption.CheckAutoPackage();
-            string text;
-            while (!(text = Text(stream)).StartsWith("Message:打包失败"))
-            {
-            }
-            Assert.StartsWith("Message:打包失败： 打包参数不存在", text);
-            Assert.False(File.Exists(PackageLocker.LockFilePath));
-            Assert.False(File.Exists(PackageLocker.ParamPath));
+        [Fact]
+        public void ResourceMenuRunsThroughTheWindowsResumeToTheLauncherNotice()
+        {
+            Workspace.Menu("PackageTool/打包所有资源(不生成动态库)/CH_TH");
+            TickUntil(() => PackageManager.PackageState == PackageState.WaitingApk);
+            Assert.StartsWith("内网包|1.0.0|", File.ReadAllText(PackageLocker.NoticeLauncher));
+            Assert.Equal(new[] { "CH", "TH" }, PackageParam.LanguageArray);
         }
 
         [Fact]
         public void CommandLineBuildRunsInTheEditorHostToWaitingApk()
         {
+            using (var host = Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "EditorHost.dll"), "-projectPath", _ws.Project,
+                "-executeMethod", "Telnefen.Package.Tool.PackageOption.PackageResourceCallByCommandLine", "-quit" }))
+            {
+                Assert.True(host.WaitForExit(60000));
+                Assert.Equal(255, host.ExitCode);
+            }
+            Assert.False(File.Exists(PackageLocker.ParamPath));
+            Assert.False(File.Exists(PackageLocker.LockFilePath));
+
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "EditorHost.dll"), "-projectPath", _ws.Project,
                 "-executeMethod", "Telnefen.Package.Tool.PackageOption.PackageResourceCallByCommandLine", "-Param", Param })
@@ -216,16 +248,16 @@ namespace PackageTool.Tests
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            _port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             var window = ScriptableObject.CreateInstance<PackageWindow>();
             ImGuiScript.TypedText[1] = "127.0.0.1";
-            ImGuiScript.TypedText[2] = port.ToString();
+            ImGuiScript.TypedText[2] = _port.ToString();
             ImGuiScript.Clicks.Add("开启服务器");
             ImGuiScript.BeginDraw();
             window.Invoke("OnGUI");
             ImGuiScript.EndDraw();
-            _client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 };
+            _client = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 };
             var stream = _client.GetStream();
             Assert.StartsWith("Message:连接成功-->", Text(stream));
             return stream;

@@ -213,16 +213,16 @@ namespace Telnefen.Package
             }
             else
                 vedioFilePath = Directory.GetFiles(Svideo_CH_Dir, "*.mp4", SearchOption.TopDirectoryOnly);
+            string target_Svideo_CH_Dir = Path.Combine(dst, "GameAssets/Resources/Video");
+            if (Directory.Exists(target_Svideo_CH_Dir))
+            {
+                Directory.Delete(target_Svideo_CH_Dir, true);
+            }
             for (int i = 0; i < vedioFilePath.Length; i++)
             {
                 if (!vedioFilePath[i].EndsWith(".meta"))
                 {
                     vedioFilePath[i] = PackageManager.CheckChannelPath(vedioFilePath[i]);
-                    string target_Svideo_CH_Dir = Path.Combine(dst, "GameAssets/Resources/Video");
-                    if (Directory.Exists(target_Svideo_CH_Dir))
-                    {
-                        Directory.Delete(target_Svideo_CH_Dir, true);
-                    }
                     Utils.CopyFileToDir(vedioFilePath[i], target_Svideo_CH_Dir);
                 }
             }

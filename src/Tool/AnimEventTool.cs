@@ -246,10 +246,9 @@ namespace Telnefen.Package.Tool
                 }
 
                 string lineTxt = "";
-                // The pattern takes an optional minus, at most one digit, a point and digits. For
-                // "12.3456" it matches "2.3456", and the Replace below still yields "12.346".
-                // Tokens without a point are left alone.
-                Regex numReg = new Regex(@"-?\d?\.\d+");
+                // The pattern takes an optional minus, the integer digits, a point and digits, so
+                // "19.999998" becomes "20". Tokens without a point are left alone.
+                Regex numReg = new Regex(@"-?\d*\.\d+");
                 StringBuilder stringBuilder = _cacheSb;
                 stringBuilder.Length = 0;
                 using (StreamReader streamReader = new StreamReader(path))

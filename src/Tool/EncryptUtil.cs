@@ -180,9 +180,7 @@ namespace Telnefen.Package.Tool
             string[] filenames = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
             string dirPath = Path.GetFullPath(dir);
 
-            // OpenWrite does not truncate, so an older, larger zip with the same name keeps
-            // trailing bytes after the new data.
-            FileStream fileStream = File.OpenWrite(dir + ".zip");
+            FileStream fileStream = File.Create(dir + ".zip");
             ZipOutputStream zos = new ZipOutputStream(fileStream); ;
 
             for (int i = 0; i < filenames.Length; i++)
@@ -256,7 +254,7 @@ namespace Telnefen.Package.Tool
         public static void EncryptFileInZip2(string apk, List<string> encryptList, Dictionary<string, string> replaceDict)
         {
             //临时文件
-            string tempDir = apk.Substring(0, apk.LastIndexOf(".")) + "/temp";
+            string tempDir = apk.Substring(0, apk.LastIndexOf(".")) + "_temp";
             using (ZipFile file = new ZipFile(apk))
             {
                 file.BeginUpdate(); //设置更新模式（是否直接操作当前文件）
@@ -376,8 +374,7 @@ namespace Telnefen.Package.Tool
             if (!Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
 
-            // OpenWrite does not truncate, so a larger existing file keeps its old trailing bytes.
-            FileStream write = File.OpenWrite(path);
+            FileStream write = File.Create(path);
             byte[] buffer = new byte[1024];
             int size = 0;
             while ((size = zInput.Read(buffer, 0, 1024)) > 0)

@@ -59,7 +59,7 @@ namespace Telnefen.Package.Tool
         /// Reads the layout Do writes. The leading count only sizes the dictionary; entries are
         /// read until the end of the stream, and a repeated key makes Add throw.
         /// </summary>
-        public void ReadLanConfig(string lan)
+        public Dictionary<string, string> ReadLanConfig(string lan)
         {
             string savePath = string.Format(SAVE_PATH_FORMAT, lan);
             var stream = new FileStream(savePath, FileMode.Open);
@@ -76,6 +76,7 @@ namespace Telnefen.Package.Tool
                 lanDic.Add(key, value);
             }
             stream.Close();
+            return lanDic;
         }
 
         private string ParseString(FileStream fs)

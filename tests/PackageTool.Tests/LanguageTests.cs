@@ -113,15 +113,8 @@ namespace PackageTool.Tests
                 File.WriteAllText(lua, "return {\n\"确定\",--1\n\"没有翻译\",--2\n}\n");
                 Menu("PackageTool/语言预处理/生成翻译文件/EN");
 
-                new LanConvertConfig().ReadLanConfig("EN");
-                var decoded = new Dictionary<string, string>();
-                using (var reader = new BinaryReader(File.OpenRead("Assets/GameAssets/Resources/Config/Lan_EN.bytes")))
-                {
-                    int count = reader.ReadInt32();
-                    for (int i = 0; i < count; i++)
-                        decoded.Add(Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadInt32())), Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadInt32())));
-                    Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
-                }
+                var decoded = new LanConvertConfig().ReadLanConfig("EN");
+                Assert.Equal(decoded.Count, BitConverter.ToInt32(File.ReadAllBytes("Assets/GameAssets/Resources/Config/Lan_EN.bytes"), 0));
                 Assert.Equal("OK", decoded["确定"]);
                 Assert.Equal("Cancel", decoded["取消"]);
                 Assert.Equal("return {\n\"OK\",\n\"没有翻译\",\n}\n", File.ReadAllText(lua + ".EN").Replace("\r\n", "\n"));

@@ -347,7 +347,7 @@ namespace PackageTool.Tests
             string hero = Go(Res + "Prefab/Role/hero.prefab"), fx = Go(Res + "VFX/fx.prefab");
             string a = Go(Res + "TimeLine/a.prefab"), b = Go(Res + "TimeLine/b.prefab");
             string factory = Go(Res + "Shader/ShaderFactory.prefab");
-            string raw = Anim(Raw + "player/player_0/animation/run.anim", RunCurves);
+            string raw = Anim(Raw + "player/player_0/animation/run.anim", RunCurves, "m_LocalPosition.y|Bip|4|0:19.999998,0.1:-9.9996");
             string clip = Res + "Animation/player/player_0/animation/player_0_run.anim";
 
             Prefab.PackageOne(hero);
@@ -373,6 +373,7 @@ namespace PackageTool.Tests
             Assert.Contains("inWeight: 0.333", text);
             Assert.Contains("m_Name: run", text);
             Assert.Equal("0:0,0.1:0.004,0.2:0.008,0.3:0.5,0.4:1.235", Keys(raw, "m_LocalPosition.x"));
+            Assert.Equal("0:20,0.1:-10", Keys(raw, "m_LocalPosition.y"));
             Assert.False(AnimEventTool.RoundAnim(Raw + "missing.anim"));
         }
     }

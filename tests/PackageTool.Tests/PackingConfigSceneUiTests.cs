@@ -110,7 +110,7 @@ namespace PackageTool.Tests
                 "Assets/Launcher/Resources/LauncherUI/Form/UILauncher.prefab", "Assets/Launcher/Resources/LauncherUI/Base/EN/a.png",
                 "Assets/Launcher/Resources/LauncherUI/Base/CH/a.png", "Assets/Launcher/Resources/LauncherUI/Base/TH/a.png",
                 "Assets/GameAssets/RawResources/shader/a.shader", Res + "MapInfo/m1.bytes", Res + "MapInfo/Minimap/MiniMapInWorldMapInfo.xml",
-                Res + "Video/intro.mp4", Res + "Texture/UI/EN/Android/tex_logininback.jpg", Res + "Texture/UI/CH/Android/tex_logininback.jpg",
+                Res + "Video/intro.mp4", Res + "Video/outro.mp4", Res + "Texture/UI/EN/Android/tex_logininback.jpg", Res + "Texture/UI/CH/Android/tex_logininback.jpg",
                 "Assets/StreamingAssets/Default/Texture/UI/tex_default.jpg", "Assets/StreamingAssets/GameAssets/Resources/Sound/s.bytes",
                 "Assets/StreamingAssets/ImgShow/CH/Android/i1.jpg", "Assets/StreamingAssets/ImgShow/TH/Android/i2.jpg",
                 "Assets/Standard Assets/Effects/e.shader", Res + "proto/msg.pb",
@@ -132,7 +132,7 @@ namespace PackageTool.Tests
             Assert.Equal("สวัสดี", ReadLanTable(resAll + "Config/Lan_TH.bytes")["你好"]);
             Assert.Equal("你好", ReadLanTable(resAll + "Config/Lan_CH.bytes")["你好"]);
             foreach (var file in new[] { "Config/Item.bytes", "SceneConfig/s1.bytes", "Default/d.txt", "Default/System/UIRoot.prefab",
-                "MapInfo/m1.bytes", "MapInfo/Minimap/MiniMapInWorldMapInfo.xml", "Video/intro.mp4", "Sound/s.bytes", "proto/msg.pb" })
+                "MapInfo/m1.bytes", "MapInfo/Minimap/MiniMapInWorldMapInfo.xml", "Video/intro.mp4", "Video/outro.mp4", "Sound/s.bytes", "proto/msg.pb" })
                 Assert.True(File.Exists(resAll + file), file);
             Assert.False(File.Exists(resAll + "Default/Scene/Start.unity"));
             Assert.False(File.Exists(launcher + "Resources/LauncherUI/Base/EN/a.png"));

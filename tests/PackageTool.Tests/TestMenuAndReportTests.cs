@@ -166,9 +166,14 @@ namespace PackageTool.Tests
                 WriteZip("H:/7shanmen/IOS/test.apk", ("AndroidManifest.xml", Bytes(10, 1)), ("assets/x/y.txt", Bytes(20, 2)));
 
                 Menu("Test/解压apk");
-
-                Assert.Equal(Bytes(10, 1), File.ReadAllBytes("H:/7shanmen/IOS/test/AndroidManifest.xml"));
                 Assert.Equal(Bytes(20, 2), File.ReadAllBytes("H:/7shanmen/IOS/test/assets/x/y.txt"));
+
+                // Unpacked again after the entry got smaller: the file holds the new bytes alone.
+                File.Delete("H:/7shanmen/IOS/test.apk");
+                WriteZip("H:/7shanmen/IOS/test.apk", ("AndroidManifest.xml", Bytes(10, 1)), ("assets/x/y.txt", Bytes(5, 3)));
+                Menu("Test/解压apk");
+                Assert.Equal(Bytes(10, 1), File.ReadAllBytes("H:/7shanmen/IOS/test/AndroidManifest.xml"));
+                Assert.Equal(Bytes(5, 3), File.ReadAllBytes("H:/7shanmen/IOS/test/assets/x/y.txt"));
             }
         }
 
@@ -188,6 +193,11 @@ namespace PackageTool.Tests
                 Assert.Equal(new[] { "a.txt", "sub/b.txt" }, entries.Keys.OrderBy(k => k, StringComparer.Ordinal));
                 Assert.Equal(Bytes(5, 1), entries["a.txt"]);
                 Assert.Equal(Bytes(6, 2), entries["sub/b.txt"]);
+
+                // Zipped again after a file was deleted: the zip holds the folder as it is now.
+                File.Delete(dir + "/sub/b.txt");
+                Menu("Test/生成Zip");
+                Assert.Equal(new[] { "a.txt" }, ReadZip(dir + ".zip").Keys);
             }
         }
 
@@ -196,7 +206,6 @@ namespace PackageTool.Tests
         {
             using (var ws = new Workspace())
             {
-                Directory.CreateDirectory("out/game");
                 WriteZip("out/game.apk", ("a.dll", Bytes(60, 1)), ("b.dll", Bytes(70, 2)), ("c.txt", Bytes(8, 3)), ("d.txt", Bytes(9, 4)));
                 File.WriteAllBytes("out/new-c.txt", Bytes(12, 5));
 

@@ -177,13 +177,24 @@ namespace UnityEditor
 
         // ---- materials ----
 
+        /// <summary>Unity's built-in shaders that the tool names, by their file id in the built-in guid.</summary>
+        private const string BuiltinShaderGuid = "0000000000000000f000000000000000";
+        private static readonly Dictionary<string, string> BuiltinShaders = new Dictionary<string, string>
+        {
+            { "46", "Standard" }, { "7", "Legacy Shaders/Diffuse" }, { "30", "Legacy Shaders/Transparent/Diffuse" },
+            { "31", "Legacy Shaders/Transparent/Bumped Diffuse" }, { "51", "Legacy Shaders/Transparent/Cutout/Diffuse" },
+        };
+
         public static Material ReadMaterial(string path)
         {
             var lines = File.ReadAllLines(path).ToList();
             var doc = new YamlDocument { Lines = lines };
-            string shaderPath = AssetDatabase.GUIDToAssetPath(RefField(doc.Value("m_Shader"), "guid") ?? "");
+            string shaderRef = doc.Value("m_Shader"), builtin = null;
+            string shaderPath = AssetDatabase.GUIDToAssetPath(RefField(shaderRef, "guid") ?? "");
             Shader shader = shaderPath.EndsWith(".shader") ? AssetDatabase.LoadAssetAtPath<Shader>(shaderPath) : null;
-            var mat = new Material(shader ?? new Shader { name = "" });
+            if (RefField(shaderRef, "guid") == BuiltinShaderGuid)
+                BuiltinShaders.TryGetValue(RefField(shaderRef, "fileID"), out builtin);
+            var mat = new Material(shader ?? new Shader { name = builtin ?? "" });
             int texEnvs = lines.FindIndex(l => l.Trim() == "m_TexEnvs:");
             if (texEnvs >= 0)
             {

@@ -241,28 +241,32 @@ namespace PackageTool.Tests
             private const string Vfx = "Assets/GameAssets/Resources/VFX/";
 
         /// <summary>
-        /// Shaders Custom/FX (no _RGB twin), Ares/Fx/Add (+ _RGB), Legacy Shaders/Diffuse and /Transparent/Diffuse,
-        /// Ares/Scene/Diffuse; materials "bad" (Custom/FX, _MainTex outside fxresources, _Mask inside), "ok" (Ares/Fx/Add),
-        /// "legacy", "transparent"; VFX prefab fx1, model prefab p, scene s1.
+        /// Shaders Custom/FX (no _RGB twin), Ares/Fx/Add (+ _RGB), Ares/Scene/Diffuse; materials "bad" (Custom/FX, _MainTex
+        /// outside fxresources, _Mask inside), "ok" (Ares/Fx/Add), and on Unity's built-in shaders "legacy" (Legacy
+        /// Shaders/Diffuse), "transparent" (Legacy Shaders/Transparent/Diffuse), "standard"; VFX prefab fx1, model prefab p, scene s1.
         /// </summary>
         private static void Project()
         {
             UnityYaml.Shader("Assets/Shaders/fx.shader", "Custom/FX", UnityYaml.Guid("51"), "_MainTex", "_Mask");
             UnityYaml.Shader("Assets/Shaders/add.shader", "Ares/Fx/Add", UnityYaml.Guid("52"), "_MainTex");
             UnityYaml.Shader("Assets/Shaders/addrgb.shader", "Ares/Fx/Add_RGB", UnityYaml.Guid("53"), "_MainTex");
-            UnityYaml.Shader("Assets/Shaders/diffuse.shader", "Legacy Shaders/Diffuse", UnityYaml.Guid("54"), "_MainTex");
-            UnityYaml.Shader("Assets/Shaders/transparent.shader", "Legacy Shaders/Transparent/Diffuse", UnityYaml.Guid("55"), "_MainTex");
             UnityYaml.Shader("Assets/Shaders/aresdiffuse.shader", "Ares/Scene/Diffuse", UnityYaml.Guid("56"), "_MainTex");
             UnityYaml.Asset("Assets/GameAssets/RawResources/fxresources/ok.png", "", UnityYaml.Guid("71"));
             UnityYaml.Asset("Assets/Art/bad.png", "", UnityYaml.Guid("72"));
             UnityYaml.Material("Assets/Mats/bad.mat", UnityYaml.Guid("51"), UnityYaml.Guid("61"), "_MainTex=" + UnityYaml.Guid("72"), "_Mask=" + UnityYaml.Guid("71"));
             UnityYaml.Material("Assets/Mats/ok.mat", UnityYaml.Guid("52"), UnityYaml.Guid("62"), "_MainTex=" + UnityYaml.Guid("71"));
-            UnityYaml.Material("Assets/Mats/legacy.mat", UnityYaml.Guid("54"), UnityYaml.Guid("63"), "_MainTex=");
-            UnityYaml.Material("Assets/Mats/transparent.mat", UnityYaml.Guid("55"), UnityYaml.Guid("64"), "_MainTex=");
-            string bad = UnityYaml.Guid("61"), ok = UnityYaml.Guid("62"), legacy = UnityYaml.Guid("63"), transparent = UnityYaml.Guid("64");
+            UnityYaml.Material("Assets/Mats/legacy.mat", Builtin(7), UnityYaml.Guid("63"), "_MainTex=");
+            UnityYaml.Material("Assets/Mats/transparent.mat", Builtin(30), UnityYaml.Guid("64"), "_MainTex=");
+            UnityYaml.Material("Assets/Mats/standard.mat", Builtin(46), UnityYaml.Guid("65"), "_MainTex=");
+            string bad = UnityYaml.Guid("61"), ok = UnityYaml.Guid("62"), legacy = UnityYaml.Guid("63"), transparent = UnityYaml.Guid("64"), standard = UnityYaml.Guid("65");
             UnityYaml.Hierarchy(Vfx + "fx1.prefab", UnityYaml.Guid("81"), "Root", "Root/Glow:" + bad, "Root/Glow/Spark:" + ok + "," + bad);
             UnityYaml.Hierarchy("Assets/GameAssets/Resources/Prefab/p.prefab", UnityYaml.Guid("82"), "Root:" + ok, "Root/Body:" + legacy);
-            UnityYaml.Hierarchy("Assets/GameAssets/ExportResources/Scene/s1.unity", UnityYaml.Guid("83"), "Ground:" + legacy, "Tree:" + ok, "Tree/Leaf:" + transparent);
+            UnityYaml.Hierarchy("Assets/GameAssets/ExportResources/Scene/s1.unity", UnityYaml.Guid("83"), "Ground:" + legacy, "Tree:" + ok, "Tree/Leaf:" + transparent, "Rock:" + standard);
+        }
+
+        private static string Builtin(int fileId)
+        {
+            return "{fileID: " + fileId + ", guid: 0000000000000000f000000000000000, type: 0}";
         }
 
         [Fact]
@@ -328,6 +332,7 @@ namespace PackageTool.Tests
                     s + " ----> Node:Ground ---> Ground ---->Legacy Shaders/Diffuse",
                     s + " ----> Node:Tree ---> Leaf ---->Legacy Shaders/Transparent/Diffuse",
                     s + " ----> Node:Leaf ---> Leaf ---->Legacy Shaders/Transparent/Diffuse",
+                    s + " ----> Node:Rock ---> Rock ---->Standard",
                 }, File.ReadAllLines("../SceneShaders.txt"));
             }
         }
@@ -341,9 +346,10 @@ namespace PackageTool.Tests
 
                 Scene.ChangeShaderWithAresShader();
 
-                // Legacy Shaders/Diffuse -> Ares/Scene/Diffuse (present); the transparent one's target is missing.
+                // Legacy Shaders/Diffuse and Standard -> Ares/Scene/Diffuse (present); the transparent one's target is missing.
                 Assert.Contains("guid: " + UnityYaml.Guid("56"), File.ReadAllText("Assets/Mats/legacy.mat"));
-                Assert.Contains("guid: " + UnityYaml.Guid("55"), File.ReadAllText("Assets/Mats/transparent.mat"));
+                Assert.Contains("guid: " + UnityYaml.Guid("56"), File.ReadAllText("Assets/Mats/standard.mat"));
+                Assert.Contains(Builtin(30), File.ReadAllText("Assets/Mats/transparent.mat"));
                 Assert.Contains("guid: " + UnityYaml.Guid("52"), File.ReadAllText("Assets/Mats/ok.mat"));
             }
         }

@@ -32,11 +32,11 @@ namespace PackageTool.Tests
             return Asset(path, text.ToString(), guid);
         }
 
-        /// <summary>A material on the shader with that guid (an unknown guid gives a built-in shader); slots as "_Name=textureGuid" ("" for none).</summary>
+        /// <summary>A material on the shader with that guid, or on a whole "{fileID: …}" reference; slots as "_Name=textureGuid" ("" for none).</summary>
         public static string Material(string path, string shaderGuid, string guid, params string[] slots)
         {
             var text = new StringBuilder(Head + "--- !u!21 &2100000\nMaterial:\n  m_Name: " + Path.GetFileNameWithoutExtension(path) + "\n");
-            text.Append("  m_Shader: {fileID: 4800000, guid: " + shaderGuid + ", type: 3}\n  m_SavedProperties:\n    serializedVersion: 3\n    m_TexEnvs:\n");
+            text.Append("  m_Shader: " + (shaderGuid.StartsWith("{") ? shaderGuid : "{fileID: 4800000, guid: " + shaderGuid + ", type: 3}") + "\n  m_SavedProperties:\n    serializedVersion: 3\n    m_TexEnvs:\n");
             foreach (var slot in slots)
             {
                 var parts = slot.Split('=');

@@ -189,10 +189,10 @@ namespace UnityEditor
         {
             var lines = File.ReadAllLines(path).ToList();
             var doc = new YamlDocument { Lines = lines };
-            string shaderRef = doc.Value("m_Shader"), builtin = null;
-            string shaderPath = AssetDatabase.GUIDToAssetPath(RefField(shaderRef, "guid") ?? "");
+            string shaderRef = doc.Value("m_Shader"), shaderGuid = RefField(shaderRef, "guid") ?? "", builtin = null;
+            string shaderPath = AssetDatabase.GUIDToAssetPath(shaderGuid);
             Shader shader = shaderPath.EndsWith(".shader") ? AssetDatabase.LoadAssetAtPath<Shader>(shaderPath) : null;
-            if (RefField(shaderRef, "guid") == BuiltinShaderGuid)
+            if (shaderGuid == BuiltinShaderGuid)
                 BuiltinShaders.TryGetValue(RefField(shaderRef, "fileID"), out builtin);
             var mat = new Material(shader ?? new Shader { name = builtin ?? "" });
             int texEnvs = lines.FindIndex(l => l.Trim() == "m_TexEnvs:");

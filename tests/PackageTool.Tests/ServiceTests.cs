@@ -201,8 +201,9 @@ namespace PackageTool.Tests
         [Fact]
         public void CommandLineBuildRunsInTheEditorHostToWaitingApk()
         {
-            using (var host = Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "EditorHost.dll"), "-projectPath", _ws.Project,
-                "-executeMethod", "Telnefen.Package.Tool.PackageOption.PackageResourceCallByCommandLine", "-quit" }))
+            var commandLine = new[] { Path.Combine(AppContext.BaseDirectory, "EditorHost.dll"), "-projectPath", _ws.Project,
+                "-executeMethod", "Telnefen.Package.Tool.PackageOption.PackageResourceCallByCommandLine" };
+            using (var host = Process.Start("dotnet", commandLine.Append("-quit")))
             {
                 Assert.True(host.WaitForExit(60000));
                 Assert.Equal(255, host.ExitCode);
@@ -211,8 +212,7 @@ namespace PackageTool.Tests
             Assert.False(File.Exists(PackageLocker.LockFilePath));
 
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "EditorHost.dll"), "-projectPath", _ws.Project,
-                "-executeMethod", "Telnefen.Package.Tool.PackageOption.PackageResourceCallByCommandLine", "-Param", Param })
+            foreach (var arg in commandLine.Concat(new[] { "-Param", Param }))
                 start.ArgumentList.Add(arg);
             using (var host = Process.Start(start))
             {

@@ -37,19 +37,25 @@ namespace Telnefen.Package.Tool
             try
             {
                 List<string> allUIs = Utils.GetFiles(resPath, "*.prefab", SearchOption.AllDirectories, ".svn|.DStore|.DS_Store|.meta|.cs", null);
-                // Imports are held back until StopAssetEditing.
+                // Imports are held back until StopAssetEditing, also when a prefab fails.
                 AssetDatabase.StartAssetEditing();
-                EditorUtility.DisplayProgressBar("翻译UI文字", "", 0);
-                var index = 0;
-                foreach (var element in allUIs)
+                try
                 {
-                    // Progress counts every prefab, including those skipped on the next line.
-                    EditorUtility.DisplayProgressBar("翻译UI文字", element.Substring(element.LastIndexOf("/")), (float)index++ / allUIs.Count);
-                    // Only prefabs under a /Form/ folder are translated.
-                    if (element.IndexOf("/Form/") == -1) continue; 
-                    ChangeUI(lanDic, element);
+                    EditorUtility.DisplayProgressBar("翻译UI文字", "", 0);
+                    var index = 0;
+                    foreach (var element in allUIs)
+                    {
+                        // Progress counts every prefab, including those skipped on the next line.
+                        EditorUtility.DisplayProgressBar("翻译UI文字", element.Substring(element.LastIndexOf("/")), (float)index++ / allUIs.Count);
+                        // Only prefabs under a /Form/ folder are translated.
+                        if (element.IndexOf("/Form/") == -1) continue; 
+                        ChangeUI(lanDic, element);
+                    }
                 }
-                AssetDatabase.StopAssetEditing();
+                finally
+                {
+                    AssetDatabase.StopAssetEditing();
+                }
                 AssetDatabase.SaveAssets();
                 AssetDatabase.Refresh(ImportAssetOptions.ForceSynchronousImport);
             } catch (Exception ex)
@@ -94,23 +100,24 @@ namespace Telnefen.Package.Tool
         {
             float start = UnityEngine.Time.realtimeSinceStartup;
             // The name is only used to label missing entries.
-            string prefabName = uiPath.Substring(uiPath.LastIndexOf("\\") + 1);
+            string prefabName = uiPath.Substring(uiPath.LastIndexOf("/") + 1);
             StringBuilder newText = new StringBuilder();
             using (TextReader streamReader = new StreamReader(uiPath))
             {
                 while (true)
                 {
                     string content = streamReader.ReadLine();
-                    // Reading stops at the end of the file or at the first empty line.
-                    if (string.IsNullOrEmpty(content))
+                    // Reading stops at the end of the file; empty lines are kept.
+                    if (content == null)
                         break;
                     if (content.IndexOf("mText:") > 0)
                     {
                         content = Regex.Unescape(content);
                         var keyCN = content.Replace(" mText: ", "").Replace("\"", "").Trim();
                         content = Translate(keyCN, lanDict, prefabName);
-                        // The line is rewritten with a fixed two-space indent and quotes.
-                        content =  $"  mText: \"{content}\"";
+                        // The line is rewritten with a fixed two-space indent and quotes; backslashes,
+                        // quotes and newlines in the translation are escaped for the quoted string.
+                        content =  $"  mText: \"{content.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n")}\"";
                     }
                     newText.AppendLine(content);
                 }

@@ -130,9 +130,9 @@ namespace PackageTool.Tests
         [Fact]
         public void LanguageConversionForEn_TranslatesFormsSwapsAtlasAndRecordsUnknownText()
         {
-            using (var ws = Lang())
+            using (var ws = Lang(new[] { "确定", "確定", "OK" }, new[] { "引号", "引號", "Say \"hi\"\\nnow" }))
             {
-                ws.Write(Form, "%YAML 1.1\n--- !u!114 &200\nMonoBehaviour:\n  mText: \"确定\"\n--- !u!114 &201\nMonoBehaviour:\n  mText: \"未翻译文字\"\n");
+                ws.Write(Form, "%YAML 1.1\n--- !u!114 &200\nMonoBehaviour:\n  mText: \"确定\"\n  m_Text: 'A\n\n    B'\n--- !u!114 &201\nMonoBehaviour:\n  mText: \"未翻译文字\"\n--- !u!114 &202\nMonoBehaviour:\n  mText: \"引号\"\n");
                 const string local = "Assets/GameAssets/RawResources/uinew/Local/EN/";
                 UnityYaml.Hierarchy("Assets/GameAssets/Resources/GameUI/Base/Atlas/UIBag_Icons.prefab", UnityYaml.Guid("a1"), "UIBag_Icons");
                 UnityYaml.Hierarchy(local + "Atlas/UIBag/UIBag_Icons.prefab", UnityYaml.Guid("a2"), "UIBag_Icons");
@@ -160,8 +160,10 @@ namespace PackageTool.Tests
                     "Assets/GameAssets/Resources/GameUI_EN/Base/Atlas/UIBag_Icons.prefab>" + local + "Atlas/UIBag/UIBag_Icons.prefab",
                     "Assets/GameAssets/Resources/GameUI_EN/Base/Font/UINewMainFont.prefab>" + local + "Fonts/UINewMainFont.ttf",
                 }, swaps);
-                string converted = File.ReadAllText("Assets/GameAssets/Resources/GameUI_EN/Form/UIBag.prefab");
+                string converted = File.ReadAllText("Assets/GameAssets/Resources/GameUI_EN/Form/UIBag.prefab").Replace("\r\n", "\n");
                 Assert.Contains("  mText: \"OK\"", converted);
+                Assert.Contains("  mText: \"Say \\\"hi\\\"\\nnow\"\n", converted);
+                Assert.Contains("'A\n\n    B'", converted);
                 Assert.DoesNotContain("确定", converted);
                 Assert.Contains("未找到翻译中文:未翻译文字", File.ReadAllText("../SubResource/TranslateNone.txt"));
                 Assert.True(File.Exists("../Launcher/Assets/GameAssets/Resources/LauncherUI/Base/bg.png"));

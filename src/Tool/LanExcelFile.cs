@@ -124,6 +124,7 @@ namespace Telnefen.Package.Tool
             {
                 string[] valueArr = null;
                 valueArr = new string[lanCount];
+                valueArr[lan] = valueStr;
                 _dataDict.Add(chStr, valueArr);
                 _excelTool.Append(lan, valueStr);
                 return true;

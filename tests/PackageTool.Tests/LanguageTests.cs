@@ -195,6 +195,7 @@ namespace PackageTool.Tests
             using (Lang())
             {
                 Assert.True(LanExcelProcessor.AddCHValueList(new List<string> { "新词" }, false));
+                Assert.Equal("新词", LanExcelProcessor.GetAllLanguage(0, false)["新词"]);
                 LanExcelProcessor.SaveAsExcel();
                 Assert.Equal("新词", Sheet()["新词"]);
 

@@ -31,42 +31,50 @@ namespace Telnefen.Package.Tool
             int total = resPathList.Count;
             int index = 0;
             string resTempPath = "";
-            foreach (var s in resPathList)
+            // The progress bar is cleared also when a copy fails.
+            try
             {
-                index++;
-                // index is incremented first, so the bar reaches 1 on the last item.
-                EditorUtility.DisplayProgressBar(title, s, index / (float)total);
-                string s10 = s.Replace("\\", "/");
-
-                //找到最后的目录
-                resTempPath = s10 + lanDir;
-                
-                //获取资源下所有资源
-                List<string> prefabs = Utils.GetFiles(s10, "*.prefab", SearchOption.AllDirectories);
-                foreach (var u in prefabs)
+                foreach (var s in resPathList)
                 {
-                    // Replace hits every occurrence of s10 in the path, not only the leading one.
-                    var newPath = u.Replace(s10, resTempPath);
-                    //界面迁移到特殊临时目录
-                    if (u.IndexOf("/Form/") == -1)
+                    index++;
+                    // index is incremented first, so the bar reaches 1 on the last item.
+                    EditorUtility.DisplayProgressBar(title, s, index / (float)total);
+                    string s10 = s.Replace("\\", "/");
+
+                    //找到最后的目录
+                    resTempPath = s10 + lanDir;
+                
+                    //获取资源下所有资源
+                    List<string> prefabs = Utils.GetFiles(s10, "*.prefab", SearchOption.AllDirectories);
+                    foreach (var u in prefabs)
                     {
-                        continue;
+                        // Replace hits every occurrence of s10 in the path, not only the leading one.
+                        var newPath = u.Replace(s10, resTempPath);
+                        //界面迁移到特殊临时目录
+                        if (u.IndexOf("/Form/") == -1)
+                        {
+                            continue;
+                        }
+
+                        //目录不存在则创建目录
+                        var dir = Path.GetDirectoryName(newPath);
+                        CreateDir(dir);
+
+                        //删除历史
+                        DeleteFile(newPath);
+
+                        //拷贝到目标目录
+                        File.Copy(u, newPath, true);
                     }
-
-                    //目录不存在则创建目录
-                    var dir = Path.GetDirectoryName(newPath);
-                    CreateDir(dir);
-
-                    //删除历史
-                    DeleteFile(newPath);
-
-                    //拷贝到目标目录
-                    File.Copy(u, newPath, true);
                 }
-            }
 
-            AssetDatabase.SaveAssets();
-            AssetDatabase.Refresh();
+                AssetDatabase.SaveAssets();
+                AssetDatabase.Refresh();
+            }
+            finally
+            {
+                EditorUtility.ClearProgressBar();
+            }
             return resTempPath;
         }
 

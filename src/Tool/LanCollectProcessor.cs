@@ -30,9 +30,8 @@ namespace Telnefen.Package.Tool
                 if (go == null)
                 {
                     Debug.LogError("读取资源失败： " + file);
-                    // break, not continue: one prefab that fails to load stops scanning all the
-                    // rest.
-                    break;
+                    // The prefab is skipped; the rest are still scanned.
+                    continue;
                 }
                 // The label reader is a hook; if it is not registered, no text is gathered and
                 // nothing new is written.

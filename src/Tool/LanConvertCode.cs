@@ -90,7 +90,7 @@ namespace Telnefen.Package.Tool
         {
             string path = sourcePath;
             StringBuilder sb = new StringBuilder();
-            StreamReader sr = new StreamReader(path);
+            using StreamReader sr = new StreamReader(path);
             string line = null;
             while ((line = sr.ReadLine()) != null)
             {

@@ -31,7 +31,7 @@ namespace Telnefen.Package.Tool
             var dic = LanExcelProcessor.GetAllLanguage(LanguageDefine.GetLanguageId(lan), false);
             string savePath = string.Format(SAVE_PATH_FORMAT, lan);
             // FileMode.Create replaces any existing table for this language.
-            var stream = new FileStream(savePath, FileMode.Create);
+            using var stream = new FileStream(savePath, FileMode.Create);
             WriteInt(stream, dic.Count);
 
             foreach (var kv in dic)
@@ -62,7 +62,7 @@ namespace Telnefen.Package.Tool
         public Dictionary<string, string> ReadLanConfig(string lan)
         {
             string savePath = string.Format(SAVE_PATH_FORMAT, lan);
-            var stream = new FileStream(savePath, FileMode.Open);
+            using var stream = new FileStream(savePath, FileMode.Open);
             var blength = new byte[4];
             stream.Read(blength, 0, 4);
             int dicLength = BitConverter.ToInt32(blength, 0);

@@ -46,8 +46,8 @@ namespace Telnefen.Package.Tool
                         else
                             Debug.LogError("Mothod ToCollection Not Found");
                     }
+                    EditorUtility.SetDirty(assetGameObject);
                 }
-                EditorUtility.SetDirty(assetGameObject);
             }
 
             AssetDatabase.SaveAssets();

@@ -49,13 +49,13 @@ namespace Telnefen.Package.Tool
         /// </summary>
         public  void Record(string lan,string prefabname)
         {
-            // The duplicate check tests the raw text, but the list stores the formatted line, so
-            // the same text can be recorded again.
-            if (!_unFindLanList.Contains(lan))
+            // The duplicate check tests the formatted line the list stores, so the same text is
+            // recorded once per prefab.
+            var prefixStr = string.Format("Prefab:{0},未找到翻译中文:{1}", prefabname, lan);
+            if (!_unFindLanList.Contains(prefixStr))
             {
                 if (HasChinese(lan))
                 {
-                    var prefixStr = string.Format("Prefab:{0},未找到翻译中文:{1}", prefabname, lan);
                     _unFindLanList.Add(prefixStr);
                 }
             }

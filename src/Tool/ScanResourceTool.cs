@@ -19,15 +19,15 @@ namespace Telnefen.Package.Tool
             // The set keeps each character once, in order of first appearance, so Words.txt lists
             // every distinct character a single time.
             HashSet<char> set = new HashSet<char>();
-            var dic = LanExcelProcessor.GetAllLanguage(false);
-            // Always reads column 0 of each language row; the lan argument is not used.
-            int lanIdx = 0;
+            // Reads the column of the requested language; a missing translation gives "".
+            int lanIdx = LanguageDefine.GetLanguageId(lan);
+            var dic = LanExcelProcessor.GetAllLanguage(lanIdx, false);
 
             var e = dic.Values.GetEnumerator();
             StringBuilder words = new StringBuilder();
             while(e.MoveNext())
             {
-                string lanTxt = e.Current[lanIdx];
+                string lanTxt = e.Current;
                 for(int i=0;i<lanTxt.Length;i++)
                 {
                     if(!set.Contains(lanTxt[i]))

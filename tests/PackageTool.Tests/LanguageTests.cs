@@ -204,7 +204,12 @@ namespace PackageTool.Tests
                 Assert.Equal(4, cells.GetLength(0));
                 Assert.Equal(new[] { "a", "1", null, null, null, "c", null, "d" },
                     new[] { cells[0, 0], cells[0, 1], cells[1, 0], cells[2, 0], cells[2, 1], cells[2, 2], cells[3, 0], cells[3, 1] });
-                Assert.Equal(new[] { 2, 3, 2 }, new[] { 0, 2, 3 }.Select(cells.GetColumnNum));
+                Assert.Equal(new[] { 2, 0, 3, 2 }, new[] { 0, 1, 2, 3 }.Select(cells.GetColumnNum));
+
+                // A sheet without rows, or whose first row is blank, has no columns in row 0.
+                Xlsx.Write("Empty.xlsx");
+                Xlsx.Write("Gap.xlsx", null, new[] { "b" });
+                Assert.Equal(new[] { 0, 0 }, new[] { "Empty.xlsx", "Gap.xlsx" }.Select(f => new ExcelWorkSheet(f, "sheet1").Cells.GetLength(1)));
             }
         }
 

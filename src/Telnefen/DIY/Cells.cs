@@ -54,13 +54,13 @@ namespace Telnefen.DIY
 				return rows.Count;
 			}
 			//Column
-			return rows[0].GetCollumnCount();
+			return GetColumnNum(0);
 		}
 
 		public int GetColumnNum(int row)
 		{
 			List<Sheet1RowData> rows = _datas.GetAllData();
-			if(row >= 0 && row < rows.Count)
+			if(row >= 0 && row < rows.Count && rows[row] != null)
 				return rows[row].GetCollumnCount();
 			return 0;
 		}

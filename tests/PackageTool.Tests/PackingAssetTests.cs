@@ -368,6 +368,12 @@ namespace PackageTool.Tests
             Assert.Equal(new[] { factory }, Bundle(factory));
             Assert.Equal(new[] { clip }, Bundle(clip));
 
+            // The list call tells whether all its batches built; a later batch does not hide a failed one.
+            string c1 = File1(Res + "Config/c1.txt"), c2 = File1(Res + "Config/c2.txt");
+            Assert.True(PackageUtils.BuildAssetBundle(new List<string> { c1 }, BasePkg.OutPath, PackageManager.BuildTarget));
+            Assert.Equal(new[] { c1 }, Bundle(c1));
+            Assert.False(PackageUtils.BuildAssetBundle(new List<string> { Res + "Config/none.txt", c1, c2 }, BasePkg.OutPath, PackageManager.BuildTarget, 1));
+
             Assert.True(AnimEventTool.RoundAnim(raw));
             string text = File.ReadAllText(raw);
             Assert.Contains("inWeight: 0.333", text);

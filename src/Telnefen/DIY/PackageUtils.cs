@@ -75,7 +75,7 @@ namespace Telnefen.DIY
             BuildTarget buildType, int batCount = 200, bool useChunk = true)
 	    {
             List<AssetBundleBuild> buildList = new List<AssetBundleBuild>();
-		    bool succ = false;
+		    bool succ = true;
 		    bool generateManifest= false;
             
             for (int i = 0; i < originPathList.Count; i++)
@@ -100,14 +100,14 @@ namespace Telnefen.DIY
                 // the first batch holds up to 201 entries, fewer if some were skipped.
                 if (i > 0 && i % batCount == 0 && buildList.Count > 0)
                 {
-                    BatBundle(buildList, targetRootDir, buildType, useChunk);
+                    succ &= BatBundle(buildList, targetRootDir, buildType, useChunk);
                     buildList.Clear();
                 }
 		    }
 
             if (buildList.Count > 0)
             {
-                BatBundle(buildList, targetRootDir, buildType, useChunk);
+                succ &= BatBundle(buildList, targetRootDir, buildType, useChunk);
             }
             
 		    buildList.Clear();

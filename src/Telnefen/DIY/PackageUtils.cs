@@ -209,7 +209,7 @@ namespace Telnefen.DIY
 			string dirName = subDir;
             if (subDir.IndexOf("/") > 0)
 			    dirName = subDir.Substring(subDir.LastIndexOf("/") + 1);
-			string oldSubDirFile = subDir + dirName;
+			string oldSubDirFile = subDir + "/" + dirName;
 			string oldSubDirFileManifest = oldSubDirFile + ".manifest";
 			if (File.Exists(oldSubDirFile))
 			{ 
@@ -279,10 +279,9 @@ namespace Telnefen.DIY
         /// </summary>
         public static string GetFilePathWithOutExt(string fullPath)
         {
-            // This cuts at the first '.' anywhere in the path, so "a/b.c.d" becomes "a/b", and a
-            // dot in a folder name cuts there.
-            int lastIndex = fullPath.IndexOf(".");
-            if (lastIndex >= 0)
+            // Only the last '.' after the last '/' starts the extension, so "a/b.c.d" becomes "a/b.c".
+            int lastIndex = fullPath.LastIndexOf(".");
+            if (lastIndex > fullPath.LastIndexOf("/"))
             {
                 return fullPath.Substring(0, lastIndex);
             }

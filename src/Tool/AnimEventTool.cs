@@ -269,9 +269,9 @@ namespace Telnefen.Package.Tool
                             {
                                 var match = numReg.Match(arrFloat[i]);
                                 float val;
-                                if (float.TryParse(match.Groups[0].Value, out val))
+                                if (float.TryParse(match.Groups[0].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                                 {
-                                    arrFloat[i] = arrFloat[i].Replace(match.Groups[0].Value.ToString(), Math.Round(val, 3).ToString());
+                                    arrFloat[i] = arrFloat[i].Replace(match.Groups[0].Value.ToString(), Math.Round(val, 3).ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 }
                                 lineTxt2 += arrFloat[i];
                                 if (i < arrFloat.Length - 1)
@@ -345,6 +345,11 @@ namespace Telnefen.Package.Tool
             else if (propertyName.IndexOf("Rotation") != -1)
             {
                 keyframes = TrimRotationKeyframes(curveData);
+            }
+            else
+            {
+                // Other Transform curves, such as Euler angles, are returned untrimmed.
+                return curveData;
             }
 
 

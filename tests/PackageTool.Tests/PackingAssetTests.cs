@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -158,6 +159,7 @@ namespace PackageTool.Tests
                 "m_LocalPosition.y|Bip|4|0:0,0.1:0.005,0.2:0,0.3:0",
                 "m_LocalScale.x|Bip|4|0:1,1:1.05,2:0.95",
                 "m_LocalScale.z|Bip|4|0:1,1:0.94",
+                "localEulerAnglesRaw.y|Bip|4|0:0,1:45,2:90",
                 "m_IsActive||1|0:0,1:0.00012,2:0.00024,3:1");
             var clip = AssetDatabase.LoadAssetAtPath<AnimationClip>(path);
             var trimmed = AnimEventTool.TrimAnimationClip(clip);
@@ -167,6 +169,7 @@ namespace PackageTool.Tests
             Assert.Equal("0:0,0.1:0.005,0.3:0", Keys(trimmed, "m_LocalPosition.y"));
             Assert.Null(Keys(trimmed, "m_LocalScale.x"));
             Assert.Equal("0:1,1:0.94", Keys(trimmed, "m_LocalScale.z"));
+            Assert.Equal("0:0,1:45,2:90", Keys(trimmed, "localEulerAnglesRaw.y"));
             Assert.Equal("0:0,1:0,2:0,3:1", Keys(trimmed, "m_IsActive"));
             Assert.Null(AnimEventTool.TrimAnimationClip(new AnimationClip()));
         }
@@ -368,7 +371,17 @@ namespace PackageTool.Tests
             Assert.Equal(new[] { factory }, Bundle(factory));
             Assert.Equal(new[] { clip }, Bundle(clip));
 
-            Assert.True(AnimEventTool.RoundAnim(raw));
+            // Numbers are read and written with a point whatever the editor's locale.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(AnimEventTool.RoundAnim(raw));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             string text = File.ReadAllText(raw);
             Assert.Contains("inWeight: 0.333", text);
             Assert.Contains("m_Name: run", text);

@@ -67,9 +67,8 @@ namespace Telnefen.Package.Tool
 
             //加密头关键字检测
             byte[] head = new byte[32];
-            // Needs at least 32 bytes of input, otherwise BlockCopy throws; this covers empty
-            // files too.
-            System.Buffer.BlockCopy(buffer, 0, head, 0, head.Length);
+            // Input shorter than 32 bytes, an empty file too, leaves the rest of the header zero.
+            System.Buffer.BlockCopy(buffer, 0, head, 0, System.Math.Min(buffer.Length, head.Length));
             string keyHead = "Encrypt";
 
             //脚本文件已经加密
@@ -112,11 +111,12 @@ namespace Telnefen.Package.Tool
             for (int i = 0; i < files.Length; i++)
             {
                 FileStream read = new FileStream(files[i], FileMode.Open, FileAccess.Read);
-                // Only empty files are rejected here; any other file shorter than 32 bytes still
-                // throws in Decrypt(byte[]).
+                // Empty files are rejected here; any other file shorter than 32 bytes has no
+                // header and is left as it is by Decrypt(byte[]).
                 if (read.Length == 0)
                 {
                     Debug.LogError("文件损坏，大小为0： " + files[i]);
+                    read.Close();
                     continue;
                 }
                 byte[] buffer = new byte[read.Length];
@@ -152,6 +152,10 @@ namespace Telnefen.Package.Tool
 
             //加密头关键字检测
             byte[] head = new byte[32];
+            if (buffer.Length < head.Length)
+            {
+                return false;
+            }
             System.Buffer.BlockCopy(buffer, 0, head, 0, 32);
             string keyHead = "Encrypt";
 
@@ -186,8 +190,8 @@ namespace Telnefen.Package.Tool
             for (int i = 0; i < filenames.Length; i++)
             {
                 string itemPath = Path.GetFullPath(filenames[i]);
-                // The relative name keeps its leading path separator, so every entry name starts
-                // with one.
+                // The relative name keeps its leading path separator; ZipOutputStream's name
+                // transform drops it and turns backslashes into '/'.
                 string entryName = itemPath.Replace(dirPath, "");
                 ZipEntry entry = new ZipEntry(entryName);
                 zos.PutNextEntry(entry);
@@ -311,12 +315,16 @@ namespace Telnefen.Package.Tool
             {
                 string entryName = entry.Name;
                 string name = Path.GetFileName(entryName);
-                // Directory entries are also passed to WriteFile like regular files.
-                WriteFile(tempDir + "/" + entryName, zips);
+                // Directory entries only create their folder.
+                if (entry.IsDirectory)
+                    Directory.CreateDirectory(tempDir + "/" + entryName);
+                else
+                    WriteFile(tempDir + "/" + entryName, zips);
             }
 
             zFile.Close();
             zips.Close();
+            zipf.Close();
         }
 
         /// <summary>

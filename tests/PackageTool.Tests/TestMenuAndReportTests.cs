@@ -167,6 +167,8 @@ namespace PackageTool.Tests
 
                 Menu("Test/解压apk");
                 Assert.Equal(Bytes(20, 2), File.ReadAllBytes("H:/7shanmen/IOS/test/assets/x/y.txt"));
+                // The apk is no longer held open.
+                using (File.Open("H:/7shanmen/IOS/test.apk", FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 
                 // Unpacked again after the entry got smaller: the file holds the new bytes alone.
                 File.Delete("H:/7shanmen/IOS/test.apk");

@@ -44,6 +44,11 @@ namespace Telnefen.Package.Tool
             {
                 fr.MetaMD5 = MD5.MD5File(metaFile);
             }
+            else
+            {
+                // The hash IsChanged takes of a missing .meta file.
+                fr.MetaMD5 = "";
+            }
 
             fr.CollectDependencies();
             return fr;

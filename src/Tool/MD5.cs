@@ -20,9 +20,8 @@ namespace Telnefen.Package.Tool
 
             try
             {
-                // If ComputeHash throws, the stream is left unclosed, because there is no using
-                // block.
-                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+                // The using declaration closes the stream also when ComputeHash throws.
+                using FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 System.Security.Cryptography.MD5 md5 = new MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(fs);
                 fs.Close();

@@ -142,9 +142,11 @@ namespace Telnefen.Package.Tool {
                     }
                 );
                 t2.Start();
-                // Waits only for the process; the two reader threads can still be writing their
-                // last lines when this method returns.
+                // Waits for the process and then for the two reader threads, so both log files
+                // are complete and closed when this method returns.
                 p.WaitForExit();//等待程序执行完退出进程  
+                t1.Join();
+                t2.Join();
             }
             catch (Exception ex) {
                 // Failures, such as cmd.exe not starting, are only logged and never passed to the

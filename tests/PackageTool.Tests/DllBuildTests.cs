@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Telnefen.Package;
 using Telnefen.Package.Tool;
 using UnityEditor;
@@ -92,9 +91,6 @@ namespace PackageTool.Tests
                     CheckUpdate.Test();
                     Assert.Equal("two", File.ReadAllText("Assets/Code/Game.cs"));
                     Assert.True(File.Exists("../../Tool/ReadExcel/ReadExcel/bin/Release/exported.txt"));
-                    // svn's output is written by a reader thread that may finish just after svn exits
-                    for (int i = 0; i < 50 && !File.ReadAllText("../Log_SVN/Default.txt").Contains("revision 2"); i++)
-                        Thread.Sleep(100);
                     Assert.Contains("revision 2", File.ReadAllText("../Log_SVN/Default.txt"));
                 }
                 finally

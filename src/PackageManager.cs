@@ -326,7 +326,8 @@ namespace Telnefen.Package
                         PkgQueue.Dequeue();
                         s_curentBP.AfterPackage();
                         PackageLocker.WritePkgProgress(s_curentBP.ToString());
-                        s_curentBP = null;
+                        if (!s_curentBP.IsFail)
+                            s_curentBP = null;
                     }
                     else
                     {
@@ -349,6 +350,9 @@ namespace Telnefen.Package
                     LastPkgMsg = s_curentBP.Error.ToString();
                     s_curentBP = null;
                     PkgQueue.Clear();
+                    PackageState = PackageState.Error;
+                    EditorApplication.update -= Update;
+                    EditorUtility.ClearProgressBar();
                 }
             }
         }

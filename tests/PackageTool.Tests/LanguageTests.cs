@@ -169,6 +169,30 @@ namespace PackageTool.Tests
         }
 
         [Fact]
+        public void LanguageConversionWithoutTheLanguagesFontEndsTheBuildInError()
+        {
+            using (Lang())
+            {
+                UnityYaml.Hierarchy("Assets/GameAssets/Resources/GameUI/Base/Font/UINewMainFont.prefab", UnityYaml.Guid("a3"), "UINewMainFont");
+                try
+                {
+                    string log = Menu("PackageTool/转语言/TH") + Workspace.Captured(() =>
+                    {
+                        for (int i = 0; i < 50 && EditorApplication.update != null; i++)
+                            EditorApplication.update();
+                    });
+                    Assert.Contains("打包失败：改变Font的语言失败", log);
+                    Assert.Equal(PackageState.Error, PackageManager.PackageState);
+                }
+                finally
+                {
+                    PackageManager.Reset();
+                    PackageManager.PackageState = PackageState.None;
+                }
+            }
+        }
+
+        [Fact]
         public void PeekWords_ListsEachCharacterOnce()
         {
             using (Lang(new[] { "确定", "確定", "OK" }, new[] { "定位", null, "Locate" }))

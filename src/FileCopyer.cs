@@ -30,9 +30,10 @@ namespace Telnefen.Package
                 string[] allfile;
                 if(excludeDirs!=null)
                 {
+                    excludeDirs = (string[])excludeDirs.Clone();
                     for(int i=0;i<excludeDirs.Length;i++)
                     {
-                        // Each name is wrapped in slashes in the caller's array itself, so only
+                        // Each name is wrapped in slashes in a copy of the caller's array, so only
                         // whole folder names match: "Lua" matches ".../Lua/" but not
                         // ".../LuaExt/".
                         excludeDirs[i] = "/" + excludeDirs[i] + "/";

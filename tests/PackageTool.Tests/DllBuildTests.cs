@@ -104,6 +104,21 @@ namespace PackageTool.Tests
             }
         }
 
+        [Fact]
+        public void CopyDirLeavesTheExcludedFolderOutAgainWithTheSameList()
+        {
+            using (var ws = new Workspace())
+            {
+                ws.Write("Code/Properties/AssemblyInfo.cs", "info");
+                ws.Write("Code/Game.cs", "game");
+                var exclude = new[] { "Properties" };
+                FileCopyer.CopyDir("Code", "One", "*.cs", exclude);
+                FileCopyer.CopyDir("Code", "Two", "*.cs", exclude);
+                Assert.True(File.Exists("Two/Game.cs"));
+                Assert.False(File.Exists("Two/Properties/AssemblyInfo.cs"));
+            }
+        }
+
         /// <summary>Draws the window once with the given toggles flipped and button pressed, and returns what it logged.</summary>
         private static string Draw(EditorWindow window, string button, params string[] toggles)
         {

@@ -107,7 +107,7 @@ namespace Telnefen.Package
                 else Debug.LogErrorFormat("当前文件不是动作文件，不能进行打包 {0}", oneAnim);
             }
 
-            Init(new List<string>(), ResourceType.GameUI);
+            Init(new List<string>(), ResourceType.Animation);
         }
 
         public override void AfterPackage()

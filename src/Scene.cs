@@ -137,6 +137,7 @@ namespace Telnefen.Package
             AssetDatabase.SaveAssets();
             AssetDatabase.Refresh();
             EditorUtility.DisplayProgressBar("替换非Ares的Shader", "完成", 1);
+            EditorUtility.ClearProgressBar();
         }
         public static void ChangeShaderWithAresShader(string scenePath)
         {

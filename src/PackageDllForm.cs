@@ -18,6 +18,8 @@ namespace Telnefen.Package
         {
             PackageDllForm wnd = EditorWindow.GetWindow<PackageDllForm>(true, "打包dll", true);
             wnd.maxSize = new Vector2(400, 600);
+            wnd._lanList.Clear();
+            wnd._lanToStr.Clear();
 
             wnd._lanList.Add(new MyKeyValue<string, bool>("CH", false));
             wnd._lanList.Add(new MyKeyValue<string, bool>("TW", false));

@@ -107,6 +107,7 @@ namespace Telnefen.Package
                 // Any failure for one prefab is written to the package log and swallowed, so the
                 // remaining prefabs keep packing.
                 PkgLogFile.Write(fullPath + "  " + ex.ToString());
+                GameObject.DestroyImmediate(go);
             }
         }
 
@@ -227,6 +228,7 @@ namespace Telnefen.Package
                 if (copyGo != null) UnityEngine.GameObject.DestroyImmediate(copyGo);
                 UnityEngine.GameObject.DestroyImmediate(soObj);
                 AssetDatabase.DeleteAsset(outfile);
+                ret = true;
             }
             return ret;
         }

@@ -152,9 +152,9 @@ namespace Telnefen.Package
             FileStream str = null;
             try
             {
-                // FileMode.Open alone requests read-write access, so a read-only or locked file
-                // ends in the catch.
-                str = new FileStream(filePath, FileMode.Open);
+                // Opened for reading only, so a read-only file hashes too; a locked file ends in
+                // the catch.
+                str = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 MD5 objmd5 = new MD5CryptoServiceProvider();
                 byte[] retVal = objmd5.ComputeHash(str);
                 StringBuilder builder = new StringBuilder();

@@ -262,8 +262,8 @@ namespace Telnefen.Package
             Building = true;
             string file = null;
             // Skips entries that are already copies under /Temp and exist on disk, stopping at the
-            // first usable one or at an empty or null entry; if all are skipped the last skipped
-            // path is still returned.
+            // first usable one or at an empty or null entry; if all are skipped an empty path is
+            // returned.
             while (_resList.Count > 0)
             {
                 file = _resList[0].Replace("\\", "/");
@@ -271,6 +271,7 @@ namespace Telnefen.Package
                 //跳过Temp目录下已存在的文件
                 if (string.IsNullOrEmpty(file) || file.IndexOf("/Temp") == -1 || !File.Exists(file))
                     break;
+                file = "";
             }
             return PackageManager.CheckChannelPath(file);
         }

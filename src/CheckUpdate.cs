@@ -69,6 +69,7 @@ namespace Telnefen.Package
                 // Blocks the editor until the batch ends; failures are only logged and never stop
                 // the build.
                 pc.WaitForExit();
+                pc.Dispose();
                 Debug.LogError("ExportExcleData_All finish"); 
             }
             catch (Exception e)

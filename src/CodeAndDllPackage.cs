@@ -328,6 +328,7 @@ namespace Telnefen.Package
             process.WaitForExit();
 
             bool success = (process.ExitCode == 0);
+            process.Dispose();
             if (_afterAction != null)
             {
                 _afterAction(success);

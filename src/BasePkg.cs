@@ -161,7 +161,8 @@ namespace Telnefen.Package
                     SetAssetBundleNameAndVaraint(_sourceFilesAfterCheck[i]);
                 }
                 AssetDatabase.StopAssetEditing();
-                PackageUtils.BuildAssetBundle(_sourceFilesAfterCheck, OutPath, PackageManager.BuildTarget, 200, _useChunkCompress);
+                if (!PackageUtils.BuildAssetBundle(_sourceFilesAfterCheck, OutPath, PackageManager.BuildTarget, 200, _useChunkCompress))
+                    SetFail("打包失败：BuildAssetBundle失败");
             }
         }
 

@@ -226,6 +226,13 @@ namespace PackageTool.Tests
             Assert.Equal(new[] { glow }, Bundle(Res + "Texture/VFX/vfx.unity3d"));
             Assert.Equal(new[] { word }, Bundle(Res + "Texture/VFX/vfx_en.unity3d"));
             Assert.Null(Bundle(Res + "Texture/VFX/vfx_ch.unity3d"));
+
+            // A bundle that fails to build ends the job in error, not as finished.
+            Workspace.Menu("PackageTool/打包Texture/EN");
+            EditorApplication.update();
+            File.Delete(icon);
+            Run();
+            Assert.Equal(PackageState.Error, PackageManager.PackageState);
         }
 
         // ---- job 6: models, VFX, timelines, shaders ----

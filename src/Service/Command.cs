@@ -71,9 +71,7 @@ namespace Telnefen.Package.Service
             SingleTon<PackageFlowManager>.Instance.Clear();
             SingleTon<PackageFlowManager>.Instance.MoveNext();
             PackageLocker.CloseLockFile(true);   //终止操作时关闭打包锁
-            string str = null;
-            str = str.Substring(0, 1);
-            return str;
+            return "执行中断操作";
         }
 
 

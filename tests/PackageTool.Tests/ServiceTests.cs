@@ -96,7 +96,7 @@ namespace PackageTool.Tests
             Text(stream);
             TickUntil(() => PackageManager.GetCurProgress().StartsWith("Telnefen.Package.Sound"));
             Send(stream, IClientToServer.Terminal);
-            while (stream.Read(new byte[1], 0, 1) > 0)
+            while (!Text(stream).StartsWith("执行中断操作"))
             {
             }
             Tick(20);

@@ -16,7 +16,6 @@ namespace Telnefen.Package.Service
     {
         public static string LocalIP = "";
 
-        private static byte[] result = new byte[1024];
         private static int myProt = 8885;   //端口  
         private static Socket serverSocket;
         private static bool _start = false;
@@ -165,7 +164,7 @@ namespace Telnefen.Package.Service
         {
             byte[] fbytes = new byte[len];
             byte[] nbytes = Encoding.Default.GetBytes(fileName);
-            for (int i = 0; i < nbytes.Length; i++)
+            for (int i = 0; i < nbytes.Length && i < len; i++)
             {
                 fbytes[i] = nbytes[i];
             }
@@ -189,6 +188,7 @@ namespace Telnefen.Package.Service
         private static void ReceiveMessage(object clientSocket)
         {
             Socket myClientSocket = (Socket)clientSocket;
+            byte[] result = new byte[1024];
             while (true)
             {
                 try

@@ -87,6 +87,27 @@ namespace PackageTool.Tests
         }
 
         [Fact]
+        public void TwoClientsCommandsStayApart()
+        {
+            var stream = Connect();
+            using (var other = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 })
+            {
+                var streams = new[] { stream, other.GetStream() };
+                Text(streams[0]);
+                Text(streams[1]);
+                var answers = new List<string>();
+                for (int round = 0; round < 150; round++)
+                {
+                    Send(streams[0], (IClientToServer)100);
+                    Send(streams[1], (IClientToServer)101);
+                    foreach (var s in streams)
+                        answers.Add(string.Join(",", new[] { Text(s), Text(s) }.Select(t => t.Substring(0, 19)).OrderBy(t => t)));
+                }
+                Assert.All(answers, a => Assert.Equal("Command error : 100,Command error : 101", a));
+            }
+        }
+
+        [Fact]
         public void TerminalEndsARunningBuild()
         {
             for (int i = 0; i < 3; i++)
@@ -112,6 +133,17 @@ namespace PackageTool.Tests
                 Send(next, IClientToServer.GetProgress);
                 Assert.StartsWith("当前进度当前空闲，可以开始打包 ", Text(next));
             }
+        }
+
+        [Fact]
+        public void SendFileCutsALongNameToItsField()
+        {
+            var stream = Connect();
+            var name = new string('n', 70) + ".apk";
+            Service.SendFile(_ws.Write("../SubResource/APK/" + name, "data"));
+            var frame = Read(stream);
+            Assert.Equal(name.Substring(0, 64), Encoding.UTF8.GetString(frame.Value, 0, 64));
+            Assert.Equal("data", Encoding.UTF8.GetString(frame.Value, 96, frame.Value.Length - 96));
         }
 
         [Fact]

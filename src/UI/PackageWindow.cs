@@ -200,6 +200,7 @@ namespace Telnefen.Package.UI
         /// </summary>
         void OnDisable()
         {
+            EditorApplication.update -= MyUpdate;
             Service.Service.ShutDown();
             // Only closes the writer, because forceClose is false; the lock file stays on disk so
             // a build survives a reload.

@@ -24,6 +24,7 @@ namespace PackageTool.Tests
         private const string Param = "AutoPackageParam|1.2|7|35|True|False|False|False|CH|1|1.0";
         private readonly Workspace _ws = new Workspace();
         private TcpClient _client;
+        private PackageWindow _window;
         private int _port;
 
         static ServiceTests()
@@ -133,6 +134,17 @@ namespace PackageTool.Tests
                 Send(next, IClientToServer.GetProgress);
                 Assert.StartsWith("当前进度当前空闲，可以开始打包 ", Text(next));
             }
+        }
+
+        [Fact]
+        public void ClosedWindowLeavesTheUpdateLoop()
+        {
+            Connect();
+            _window.Close();
+            Assert.Null(EditorApplication.update);
+            _client.Dispose();
+            Connect();
+            Assert.Single(EditorApplication.update.GetInvocationList());
         }
 
         [Fact]
@@ -282,12 +294,12 @@ namespace PackageTool.Tests
             free.Start();
             _port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            var window = ScriptableObject.CreateInstance<PackageWindow>();
+            _window = ScriptableObject.CreateInstance<PackageWindow>();
             ImGuiScript.TypedText[1] = "127.0.0.1";
             ImGuiScript.TypedText[2] = _port.ToString();
             ImGuiScript.Clicks.Add("开启服务器");
             ImGuiScript.BeginDraw();
-            window.Invoke("OnGUI");
+            _window.Invoke("OnGUI");
             ImGuiScript.EndDraw();
             _client = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 };
             var stream = _client.GetStream();

@@ -17,12 +17,15 @@ namespace Telnefen.Package.Service
 
         private static void Init()
         {
-            if (_isInit) return;
-            _isInit = true;
-            _funcDic.Add((int)IClientToServer.StartPackage, StartPackage);
-            _funcDic.Add((int)IClientToServer.GetProgress, GetPkgProgress);
-            _funcDic.Add((int)IClientToServer.GetResult, GetPkgResult);
-            _funcDic.Add((int)IClientToServer.Terminal, Terminal);
+            lock (_funcDic)
+            {
+                if (_isInit) return;
+                _isInit = true;
+                _funcDic.Add((int)IClientToServer.StartPackage, StartPackage);
+                _funcDic.Add((int)IClientToServer.GetProgress, GetPkgProgress);
+                _funcDic.Add((int)IClientToServer.GetResult, GetPkgResult);
+                _funcDic.Add((int)IClientToServer.Terminal, Terminal);
+            }
         }
 
         public static string DoCommand(int commandID, string msg)
@@ -49,8 +52,7 @@ namespace Telnefen.Package.Service
             {
                 FileInfo f1 = new FileInfo(x);
                 FileInfo f2 = new FileInfo(y);
-                if (f1.CreationTime > f2.CreationTime) return 1;
-                else return -1;
+                return f1.CreationTime.CompareTo(f2.CreationTime);
             });
             StringBuilder sb = new StringBuilder();
             for (int i = 5, j = files.Count - 1; j >= 0 && i > 0; j--, i--)

@@ -67,20 +67,24 @@ namespace Telnefen.Package.Service
 
         public static void ShutDown()
         {
+            _start = false;
             if (serverSocket != null)
             {
                 serverSocket.Close();
                 Debug.LogError("关闭服务器端Socket");
             }
-            foreach (var item in _clientList)
+            lock (_clientList)
             {
-                try
+                foreach (var item in _clientList)
                 {
-                    item.Close();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
+                    try
+                    {
+                        item.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
                 }
             }
         }
@@ -139,23 +143,26 @@ namespace Telnefen.Package.Service
 
         private static void Send(byte[] data)
         {
-            for (int i = _clientList.Count - 1; i >= 0; i--)
+            lock (_clientList)
             {
-                try
+                for (int i = _clientList.Count - 1; i >= 0; i--)
                 {
-                    if (_clientList[i].Connected)
+                    try
                     {
-                        _clientList[i].Send(data);
+                        if (_clientList[i].Connected)
+                        {
+                            _clientList[i].Send(data);
+                        }
+                        else
+                        {
+                            _clientList.RemoveAt(i);
+                        }
                     }
-                    else
+                    catch (Exception e)
                     {
-                        _clientList.RemoveAt(i);
+                        _clientList[i].Close();
+                        Debug.LogException(e);
                     }
-                }
-                catch (Exception e)
-                {
-                    _clientList[i].Close();
-                    Debug.LogException(e);
                 }
             }
         }
@@ -176,8 +183,17 @@ namespace Telnefen.Package.Service
             while (_start)
             {
                 Debug.LogError("等待Client连接");
-                Socket clientSocket = serverSocket.Accept();
-                _clientList.Add(clientSocket);
+                Socket clientSocket;
+                try
+                {
+                    clientSocket = serverSocket.Accept();
+                }
+                catch (Exception) when (!_start)
+                {
+                    return;     //服务器已关闭
+                }
+                lock (_clientList)
+                    _clientList.Add(clientSocket);
                 Send(PackageState.Message.ToString() + ":连接成功-->" + PackageWindow.ServiceName);
                 Thread receiveThread = new Thread(ReceiveMessage);
                 receiveThread.Start(clientSocket);

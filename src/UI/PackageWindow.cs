@@ -178,7 +178,7 @@ namespace Telnefen.Package.UI
             PackageManager.InitBuildTarget();
 
             // With no valid config file, the default host IP below replaces the one chosen in
-            // Awake.
+            // Awake, when it finds one.
             if (!ReadSavedConfig())
             {
                 Debug.LogError("设置默认参数");
@@ -246,8 +246,8 @@ namespace Telnefen.Package.UI
         }
 
         /// <summary>
-        /// Takes the first IPv4 host address not ending in ".1". The return value is true when none
-        /// was found, so a true result means failure.
+        /// Takes the first IPv4 host address not ending in ".1", else keeps the one Awake chose. The
+        /// return value is true when neither gives one, so a true result means failure.
         /// </summary>
         private bool GetDefaultHostIP()
         {
@@ -257,7 +257,8 @@ namespace Telnefen.Package.UI
 
 
                 // Null rather than empty, so a skipped address never lingers when every candidate
-                // ends in ".1".
+                // ends in ".1"; the one Awake chose is put back after the loop.
+                string awakeIp = _ip;
                 _ip = null;
 
                 for (int i = 0; i < ipHost.AddressList.Length; i++)
@@ -278,6 +279,8 @@ namespace Telnefen.Package.UI
                         }
                     }
                 }
+                if (_ip == null)
+                    _ip = awakeIp;
 
             }
             catch (Exception e)

@@ -24,6 +24,7 @@ namespace PackageTool.Tests
         private const string Param = "AutoPackageParam|1.2|7|35|True|False|False|False|CH|1|1.0";
         private readonly Workspace _ws = new Workspace();
         private TcpClient _client;
+        private PackageWindow _window;
         private int _port;
 
         static ServiceTests()
@@ -87,6 +88,27 @@ namespace PackageTool.Tests
         }
 
         [Fact]
+        public void TwoClientsCommandsStayApart()
+        {
+            var stream = Connect();
+            using (var other = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 })
+            {
+                var streams = new[] { stream, other.GetStream() };
+                Text(streams[0]);
+                Text(streams[1]);
+                var answers = new List<string>();
+                for (int round = 0; round < 150; round++)
+                {
+                    Send(streams[0], (IClientToServer)100);
+                    Send(streams[1], (IClientToServer)101);
+                    foreach (var s in streams)
+                        answers.Add(string.Join(",", new[] { Text(s), Text(s) }.Select(t => t.Substring(0, 19)).OrderBy(t => t)));
+                }
+                Assert.All(answers, a => Assert.Equal("Command error : 100,Command error : 101", a));
+            }
+        }
+
+        [Fact]
         public void TerminalEndsARunningBuild()
         {
             for (int i = 0; i < 3; i++)
@@ -96,7 +118,7 @@ namespace PackageTool.Tests
             Text(stream);
             TickUntil(() => PackageManager.GetCurProgress().StartsWith("Telnefen.Package.Sound"));
             Send(stream, IClientToServer.Terminal);
-            while (stream.Read(new byte[1], 0, 1) > 0)
+            while (!Text(stream).StartsWith("执行中断操作"))
             {
             }
             Tick(20);
@@ -112,6 +134,28 @@ namespace PackageTool.Tests
                 Send(next, IClientToServer.GetProgress);
                 Assert.StartsWith("当前进度当前空闲，可以开始打包 ", Text(next));
             }
+        }
+
+        [Fact]
+        public void ClosedWindowLeavesTheUpdateLoop()
+        {
+            Connect();
+            _window.Close();
+            Assert.Null(EditorApplication.update);
+            _client.Dispose();
+            Connect();
+            Assert.Single(EditorApplication.update.GetInvocationList());
+        }
+
+        [Fact]
+        public void SendFileCutsALongNameToItsField()
+        {
+            var stream = Connect();
+            var name = new string('n', 70) + ".apk";
+            Service.SendFile(_ws.Write("../SubResource/APK/" + name, "data"));
+            var frame = Read(stream);
+            Assert.Equal(name.Substring(0, 64), Encoding.UTF8.GetString(frame.Value, 0, 64));
+            Assert.Equal("data", Encoding.UTF8.GetString(frame.Value, 96, frame.Value.Length - 96));
         }
 
         [Fact]
@@ -250,12 +294,12 @@ namespace PackageTool.Tests
             free.Start();
             _port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            var window = ScriptableObject.CreateInstance<PackageWindow>();
+            _window = ScriptableObject.CreateInstance<PackageWindow>();
             ImGuiScript.TypedText[1] = "127.0.0.1";
             ImGuiScript.TypedText[2] = _port.ToString();
             ImGuiScript.Clicks.Add("开启服务器");
             ImGuiScript.BeginDraw();
-            window.Invoke("OnGUI");
+            _window.Invoke("OnGUI");
             ImGuiScript.EndDraw();
             _client = new TcpClient("127.0.0.1", _port) { ReceiveTimeout = 10000 };
             var stream = _client.GetStream();

@@ -78,20 +78,20 @@ namespace Telnefen.Package
                 }
 
                 //遍历所有文件，挨个删除
-                var a = GetFiles(path, "*", SearchOption.AllDirectories);
-                for (int i = 0; i < a.Count; i++)
+                var files = GetFiles(path, "*", SearchOption.AllDirectories);
+                for (int i = 0; i < files.Count; i++)
                 {
                     //略过
                     if (exceptFiles != null)
                     {
-                        string fname = Path.GetFileName(a[i]);
+                        string fname = Path.GetFileName(files[i]);
                         if (exceptFiles.IndexOf(fname) >= 0)
                         {
                             continue;
                         }
                     }
-                    if(File.Exists(a[i]) && !a[i].Contains(".svn"))
-                       File.Delete(a[i]);
+                    if(File.Exists(files[i]) && !files[i].Contains(".svn"))
+                       File.Delete(files[i]);
                 }
                 //删除所有目录，从里往外，计算深度
                 var dirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
@@ -149,14 +149,14 @@ namespace Telnefen.Package
             {
                 return "";
             }
-            FileStream str = null;
+            FileStream stream = null;
             try
             {
                 // Opened for reading only, so a read-only file hashes too; a locked file ends in
                 // the catch.
-                str = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+                stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 MD5 objmd5 = new MD5CryptoServiceProvider();
-                byte[] retVal = objmd5.ComputeHash(str);
+                byte[] retVal = objmd5.ComputeHash(stream);
                 StringBuilder builder = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
                 {
@@ -170,9 +170,9 @@ namespace Telnefen.Package
             }
             finally
             {
-                if (str != null)
+                if (stream != null)
                 {
-                    str.Close();
+                    stream.Close();
                 }
             }
             return "";            

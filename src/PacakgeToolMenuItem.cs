@@ -737,39 +737,39 @@ namespace Telnefen.Package
                     }
                     // Backslashes become forward slashes, so Windows-style list entries still
                     // match the "/"-based substrings below.
-                    string path1 = item.Replace("\\", "/");
+                    string itemPath = item.Replace("\\", "/");
                     // The code and config checks come before the GameAssets check, so a .lua or
                     // .cs file under GameAssets is never added to resfileList. It only sets
                     // needcode.
-                    if (path1.EndsWith(".lua") || path1.EndsWith(".cs"))
+                    if (itemPath.EndsWith(".lua") || itemPath.EndsWith(".cs"))
                     {
                         needcode = true;
                     }
-                    else if (path1.EndsWith(".xlsx"))//if 配置表打包配置文件有修改
+                    else if (itemPath.EndsWith(".xlsx"))//if 配置表打包配置文件有修改
                     {
                         // Only spreadsheets under Gamedata/Config/ count. Any other .xlsx is
                         // dropped with no flag and no entry.
-                        if (path1.IndexOf("Gamedata/Config/") >= 0)
+                        if (itemPath.IndexOf("Gamedata/Config/") >= 0)
                         {
                             needconfig = true;
                         }
                     }
-                    else if (path1.IndexOf("Main/Assets/GameAssets/") >= 0)
+                    else if (itemPath.IndexOf("Main/Assets/GameAssets/") >= 0)
                     {
                         // i cuts off the project prefix. For "X/Main/Assets/GameAssets/A.png",
-                        // path1.Substring(i) is "Assets/GameAssets/A.png", the project-relative
+                        // itemPath.Substring(i) is "Assets/GameAssets/A.png", the project-relative
                         // form the packers use.
-                        int i = path1.IndexOf("Assets/GameAssets/");
+                        int i = itemPath.IndexOf("Assets/GameAssets/");
 
-                        if (path1.IndexOf("Assets/GameAssets/Resources") >= 0)//language 文件
+                        if (itemPath.IndexOf("Assets/GameAssets/Resources") >= 0)//language 文件
                         {
                             // Files under Resources/Config are never packed from here. Config goes
                             // through the needconfig/code path instead.
-                            if (path1.IndexOf("/Resources/Config") >= 0)
+                            if (itemPath.IndexOf("/Resources/Config") >= 0)
                             {
                                 continue;
                             }
-                            else if (path1.IndexOf("/Resources/Shader") >= 0)
+                            else if (itemPath.IndexOf("/Resources/Shader") >= 0)
                             {
                                 // Any file under Resources/Shader is not added by itself. It
                                 // causes the single ShaderFactory prefab to be added once after
@@ -780,9 +780,9 @@ namespace Telnefen.Package
                             {
                                 // Entries whose path ends in "Form" or "GameUI", with no
                                 // extension, are left out. Every other Resources file is kept.
-                                if (!path1.EndsWith("Form") && !path1.EndsWith("GameUI"))
+                                if (!itemPath.EndsWith("Form") && !itemPath.EndsWith("GameUI"))
                                 {
-                                    resfileList.Add(path1.Substring(i));
+                                    resfileList.Add(itemPath.Substring(i));
                                 }
                             }
                         }
@@ -790,13 +790,13 @@ namespace Telnefen.Package
                         {
                             // Outside Resources, only scene exports and local UI atlas source
                             // images are used. Every other GameAssets path is dropped.
-                            if (path1.IndexOf("Assets/GameAssets/ExportResources/Scene") >= 0)//场景文件
+                            if (itemPath.IndexOf("Assets/GameAssets/ExportResources/Scene") >= 0)//场景文件
                             {
-                                resfileList.Add(path1.Substring(i));
+                                resfileList.Add(itemPath.Substring(i));
                             }
-                            else if (path1.IndexOf("Assets/GameAssets/RawResources/uinew/Local/") >= 0)
+                            else if (itemPath.IndexOf("Assets/GameAssets/RawResources/uinew/Local/") >= 0)
                             {
-                                if (path1.IndexOf("/Atlas/") >= 0)
+                                if (itemPath.IndexOf("/Atlas/") >= 0)
                                 {
                                     // An atlas source image is mapped to its atlas prefab. The
                                     // folder is the part of the name before the first underscore.
@@ -804,7 +804,7 @@ namespace Telnefen.Package
                                     // the prefab is
                                     // "Assets/GameAssets/Resources/GameUI/Base/Atlas/Bag/Bag_icon01.prefab".
                                     // A name with no underscore uses the whole name as the folder.
-                                    string filename = GetFileNameWithOutExt(path1);
+                                    string filename = GetFileNameWithOutExt(itemPath);
                                     if (!string.IsNullOrEmpty(filename))
                                     {
                                         string[] parts = filename.Split('_');

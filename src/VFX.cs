@@ -7,7 +7,6 @@ using System.Text;
 using Telnefen.Package;
 using Telnefen.Package.Service;
 using Telnefen.Package.Tool;
-using Telnefen_Package_Locker = Telnefen.Package.Tool.PackageLocker;
 using UnityEditor;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -369,7 +368,7 @@ namespace Telnefen.Package
         /// </summary>
         public static void Package(string lan = "CH")
         {
-            Telnefen_Package_Locker.CloseLockFile(true);
+            PackageLocker.CloseLockFile(true);
             PackageManager.Reset();
             PackageManager.SetLanguage(new string[] { "CH" });
             PackageManager.AddResource<VFX>();
@@ -385,7 +384,7 @@ namespace Telnefen.Package
             _pkgOne = true;
             PackageManager.SetLanguage(new string[] { lan });
             VFX inte = new VFX(file);
-            Telnefen_Package_Locker.CloseLockFile(true);
+            PackageLocker.CloseLockFile(true);
 
             PackageManager.AddResource(inte);
             PackageManager.Start();

@@ -82,7 +82,7 @@ namespace Telnefen.Package
                 // Clamped to 1 so the progress ratio never divides by zero when no files were
                 // counted.
                 if (allCount <= 0) allCount = 1;
-                EditorUtility.DisplayProgressBar("创建脚本对象", string.Format("CreateScriptObject {0}/{1}", _curCount, allCount), (float)_curCount / (float)allCount);
+                EditorUtility.DisplayProgressBar("创建脚本对象", string.Format("CreateScriptObject {0}/{1}", _curCount, allCount), (float)_curCount / allCount);
                 var scriptObj = CreateScriptObject(file);
                 _curCount++;
                 if (!string.IsNullOrEmpty(scriptObj)) _sourceFilesAfterCheck.Add(scriptObj);

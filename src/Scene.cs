@@ -91,9 +91,9 @@ namespace Telnefen.Package
                 GameObject[] allGameObjs= UnityEngine.Object.FindObjectsOfType<UnityEngine.GameObject>();
                 for (int j = 0; allGameObjs != null && j < allGameObjs.Length; j++)
                 {
-                    GameObject prefab = allGameObjs[j];
-                    if (prefab == null) continue;
-                    var renders = prefab.GetComponentsInChildren<Renderer>();
+                    GameObject go = allGameObjs[j];
+                    if (go == null) continue;
+                    var renders = go.GetComponentsInChildren<Renderer>();
                     if (renders == null || renders.Length == 0) continue;
                     for (int k = 0; k < renders.Length; k++)
                     {
@@ -103,7 +103,7 @@ namespace Telnefen.Package
                         string shaderName = mat.shader.name;
                         if (shaderName.IndexOf("Ares/") >= 0) continue;
 
-                        stringBuilder.AppendLine(allFileList[i] + " ----> Node:" + prefab.name + " ---> " + renders[k].name + " ---->" + shaderName);
+                        stringBuilder.AppendLine(allFileList[i] + " ----> Node:" + go.name + " ---> " + renders[k].name + " ---->" + shaderName);
                     }
                 }
             }
@@ -145,9 +145,9 @@ namespace Telnefen.Package
             GameObject[] allGameObjs = UnityEngine.Object.FindObjectsOfType<UnityEngine.GameObject>();
             for (int j = 0; allGameObjs != null && j < allGameObjs.Length; j++)
             {
-                GameObject prefab = allGameObjs[j];
-                if (prefab == null) continue;
-                var renders = prefab.GetComponentsInChildren<Renderer>();
+                GameObject go = allGameObjs[j];
+                if (go == null) continue;
+                var renders = go.GetComponentsInChildren<Renderer>();
                 if (renders == null || renders.Length == 0) continue;
                 for (int k = 0; k < renders.Length; k++)
                 {

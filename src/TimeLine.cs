@@ -131,8 +131,8 @@ namespace Telnefen.Package
             PackageManager.SetLanguage(new string[] { lan });
             for (int i = 0; i < fileList.Count; i++)
             {
-                TimeLine scene = new TimeLine(fileList[i]);
-                PackageManager.AddResource(scene);
+                TimeLine pkgcls = new TimeLine(fileList[i]);
+                PackageManager.AddResource(pkgcls);
             }
             PackageLocker.CloseLockFile(true);
             PackageManager.Start();

@@ -429,10 +429,10 @@ namespace Telnefen.Package
         public static void InitBuildTarget()
         {
             Debug.LogError("InitBuildTarget::Platform:::" + Application.platform);
-            int playAttion = PlayerPrefs.GetInt("BuildTarget", 0);
-            if (playAttion > 0)
+            int savedTarget = PlayerPrefs.GetInt("BuildTarget", 0);
+            if (savedTarget > 0)
             {
-                BuildTarget = (BuildTarget)playAttion;
+                BuildTarget = (BuildTarget)savedTarget;
             }
             else
             {

@@ -65,7 +65,7 @@ namespace Telnefen.Package.Tool
                 EditorCurveBinding[] bindings = AnimationUtility.GetCurveBindings(clip);
                 // The copy keeps the clip's settings but loses every curve, so only the curves
                 // written back below end up in it.
-                AnimationClip newAnim = (AnimationClip)GameObject.Instantiate(clip);
+                AnimationClip newAnim = GameObject.Instantiate(clip);
                 newAnim.ClearCurves();
 
                 for (int i = 0; i < bindings.Length; i++)
@@ -156,7 +156,7 @@ namespace Telnefen.Package.Tool
             // curve is rounded, times included.
             EditorCurveBinding[] bindings = AnimationUtility.GetCurveBindings(clip);
 
-            AnimationClip newAnim = (AnimationClip)GameObject.Instantiate(clip);
+            AnimationClip newAnim = GameObject.Instantiate(clip);
             newAnim.ClearCurves();
 
             for (int i = 0; i < bindings.Length; i++)
@@ -271,7 +271,7 @@ namespace Telnefen.Package.Tool
                                 float val;
                                 if (float.TryParse(match.Groups[0].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                                 {
-                                    arrFloat[i] = arrFloat[i].Replace(match.Groups[0].Value.ToString(), Math.Round(val, 3).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                    arrFloat[i] = arrFloat[i].Replace(match.Groups[0].Value, Math.Round(val, 3).ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 }
                                 lineTxt2 += arrFloat[i];
                                 if (i < arrFloat.Length - 1)
@@ -733,7 +733,7 @@ namespace Telnefen.Package.Tool
         {
             // This is the slope between two keys. Swapping them flips both differences, so the
             // sign stays; keys (1, 2) and (0, 0) give 2.
-            return (float)((curve[index].value - curve[toIndex].value) / (curve[index].time - curve[toIndex].time));
+            return (curve[index].value - curve[toIndex].value) / (curve[index].time - curve[toIndex].time);
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Security;
 using Package.MonoXml;
 using UnityEditor;
 using UnityEngine;
-using Debug = UnityEngine.Debug;
 
 namespace Telnefen.Package.Tool
 {

@@ -399,8 +399,7 @@ namespace Telnefen.Package.Tool
         {
             MemoryStream stream = new MemoryStream();
             Write(stream, zIn);
-            byte[] buffer = Encrypt(stream.ToArray());
-            return buffer;
+            return Encrypt(stream.ToArray());
         }
 
         /// <summary>
@@ -417,8 +416,7 @@ namespace Telnefen.Package.Tool
         {
             MemoryStream stream = new MemoryStream();
             Write(stream, zIn);
-            byte[] buffer = Decrypt(stream.ToArray());
-            return buffer;
+            return Decrypt(stream.ToArray());
         }
 
         static byte[] Decrypt(byte[] data)

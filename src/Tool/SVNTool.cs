@@ -164,14 +164,13 @@ namespace Telnefen.Package.Tool {
                 return;
             }
             try {
-                string relativePath = path;
                 Process process = new Process();
                 //工作目录C:\\ 指定cmd的工作目录。一旦指定，cmd启动后，默认目录为该目录，但是cd依旧能够切换目录
                 process.StartInfo.WorkingDirectory = workDir;
                 process.StartInfo.FileName = "cmd.exe";
                 // With UseShellExecute left at its default, nothing is redirected; a null working
                 // directory leaves the current directory in effect.
-                process.StartInfo.Arguments = "/c " + command + " \"" + relativePath + "\"";
+                process.StartInfo.Arguments = "/c " + command + " \"" + path + "\"";
                 process.Start();
                 process.WaitForExit();
             }

@@ -53,9 +53,9 @@ namespace Telnefen.Package.Tool
                     return false;
                 }
 
-                string filePath = targetPath + ".meta";
+                string metaPath = targetPath + ".meta";
                 string bMd5 = Utils.MD5(targetPath);
-                string metaBMd5 = Utils.MD5(filePath);
+                string metaBMd5 = Utils.MD5(metaPath);
                 // The asset counts as unchanged if the source hash matches either the before or
                 // the after hash, and the .meta hash matches either too. That is how an edit A ->
                 // B -> A is treated as unchanged.
@@ -72,10 +72,10 @@ namespace Telnefen.Package.Tool
 
             public static bool CompareTo(BundleRecordData.ReferenceItem a, BundleRecordData.ReferenceItem b, bool ignoreMeta = false)
             {
-                bool flag = true;
+                bool equal = true;
                 // && binds tighter than ||, so ignoreMeta skips both meta hashes together.
-                flag &= (a.RefPath == b.RefPath) && (a.RefAMd5 == b.RefAMd5) && (a.RefBMd5 == b.RefBMd5) && (ignoreMeta || (a.MetaAMd5 == b.MetaAMd5) && (a.MetaBMd5 == b.MetaBMd5));
-                return flag;
+                equal &= (a.RefPath == b.RefPath) && (a.RefAMd5 == b.RefAMd5) && (a.RefBMd5 == b.RefBMd5) && (ignoreMeta || (a.MetaAMd5 == b.MetaAMd5) && (a.MetaBMd5 == b.MetaBMd5));
+                return equal;
             }
         }
         /// <summary>
@@ -135,20 +135,20 @@ namespace Telnefen.Package.Tool
         {
             if (a.Dependences.Count != b.Dependences.Count)
                 return false;
-            bool flag = true;
-            flag &= ((a.SourcePath == b.SourcePath) && (a.SourceBMd5 == b.SourceBMd5) && (a.SourceAMd5 == b.SourceAMd5));
-            if (!ignoreMeta) flag &= ((a.MetaBMd5 == b.MetaBMd5) && (a.MetaAMd5 == b.MetaAMd5));
+            bool equal = true;
+            equal &= ((a.SourcePath == b.SourcePath) && (a.SourceBMd5 == b.SourceBMd5) && (a.SourceAMd5 == b.SourceAMd5));
+            if (!ignoreMeta) equal &= ((a.MetaBMd5 == b.MetaBMd5) && (a.MetaAMd5 == b.MetaAMd5));
             // Dependencies are compared by index, so the same set in a different order counts as
             // different. Their meta hashes are compared even when ignoreMeta is set.
-            for (int i = 0; flag && i < a.Dependences.Count; i++)
+            for (int i = 0; equal && i < a.Dependences.Count; i++)
             {
                 if (!BundleRecordData.ReferenceItem.CompareTo(a.Dependences[i], b.Dependences[i], false))
                 {
-                    flag = false;
+                    equal = false;
                     break;
                 }
             }
-            return flag;
+            return equal;
         }
 
         public void SetReference(string[] dependences)

@@ -97,7 +97,7 @@ namespace Telnefen.Package.Tool
                     }
                     else
                     {
-                        bool flag = false;
+                        bool keepCurve = false;
                         for (int j = 0; j < curve.keys.Length; j++)
                         {
                             var keyframe = curve.keys[j];
@@ -105,13 +105,13 @@ namespace Telnefen.Package.Tool
                             // only by rounding.
                             if (keyframe.value < 0.95f || keyframe.value > 1.05f)
                             {
-                                flag = true;
+                                keepCurve = true;
                                 break;
 
                             }
 
                         }
-                        if (flag)
+                        if (keepCurve)
                         {
                             var tempData = curveData;
                             var tempCurve = new AnimationCurve();
@@ -371,23 +371,23 @@ namespace Telnefen.Package.Tool
             return curveData;
         }
 
-        static List<Keyframe> TrimPositionKeyframes(AnimationClipCurveData curve)
+        static List<Keyframe> TrimPositionKeyframes(AnimationClipCurveData curveData)
         {
             var keyframes = __keyframes;
             keyframes.Clear();
 
             float maxValue, minValue, averageValue;
-            var samples = TakeSamples(curve, out maxValue, out minValue, out averageValue);
+            var samples = TakeSamples(curveData, out maxValue, out minValue, out averageValue);
 
-            int level = curve.propertyName.Split('/').Length;
-            int num = samples.Count;
+            int level = curveData.propertyName.Split('/').Length;
+            int sampleCount = samples.Count;
             bool deferExpend = false;
             Keyframe candidateKeyframe = new Keyframe();
             float error = Mathf.Abs(m_positionError);
             float prevDiffValue = 0;
             if (samples.Count < 2)
             {
-                Debug.LogError("keyframe count有异常: " + curve.path);
+                Debug.LogError("keyframe count有异常: " + curveData.path);
                 for (int i = 0; i < samples.Count; i++)
                 {
                     keyframes.Add(samples[i].keyframe);
@@ -400,7 +400,7 @@ namespace Telnefen.Package.Tool
             // times 0 and 0.5 give 2.
             samples[0].keyframe.outTangent = (samples[1].keyframe.value - samples[0].keyframe.value) / (samples[1].keyframe.time - samples[0].keyframe.time);
             keyframes.Add(samples[0].keyframe);
-            for (int i = 1; i < num - 1; i++)
+            for (int i = 1; i < sampleCount - 1; i++)
             {
                 var kfSample = samples[i];
                 var kf = kfSample.keyframe;
@@ -450,8 +450,8 @@ namespace Telnefen.Package.Tool
                 }
             }
             // The last in tangent becomes the straight slope from the key before it.
-            samples[num - 1].keyframe.inTangent = (samples[num - 1].keyframe.value - samples[num - 2].keyframe.value) / (samples[num - 1].keyframe.time - samples[num - 2].keyframe.time);
-            keyframes.Add(samples[num - 1].keyframe);
+            samples[sampleCount - 1].keyframe.inTangent = (samples[sampleCount - 1].keyframe.value - samples[sampleCount - 2].keyframe.value) / (samples[sampleCount - 1].keyframe.time - samples[sampleCount - 2].keyframe.time);
+            keyframes.Add(samples[sampleCount - 1].keyframe);
             // When only the two end keys remain and their values differ by less than
             // m_positionError, both are rebuilt through KeyframeUtil.GetNew with Linear on both
             // sides.
@@ -466,15 +466,15 @@ namespace Telnefen.Package.Tool
             return keyframes;
         }
 
-        static List<Keyframe> TrimRotationKeyframes(AnimationClipCurveData curve)
+        static List<Keyframe> TrimRotationKeyframes(AnimationClipCurveData curveData)
         {
             var keyframes = __keyframes; keyframes.Clear();
 
             float maxValue, minValue, averageValue;
-            var samples = TakeSamples(curve, out maxValue, out minValue, out averageValue);
+            var samples = TakeSamples(curveData, out maxValue, out minValue, out averageValue);
 
-            int level = curve.propertyName.Split('/').Length;
-            int num = samples.Count;
+            int level = curveData.propertyName.Split('/').Length;
+            int sampleCount = samples.Count;
             bool deferExpend = false;
             Keyframe candidateKeyframe = new Keyframe();
             // The tolerance grows with the number of '/'-separated parts in the property name.
@@ -483,7 +483,7 @@ namespace Telnefen.Package.Tool
             float prevDiffValue = 0;
             if (samples.Count < 2)
             {
-                Debug.LogError("keyframe count有异常: " + curve.path);
+                Debug.LogError("keyframe count有异常: " + curveData.path);
                 for (int i = 0; i < samples.Count; i++)
                 {
                     keyframes.Add(samples[i].keyframe);
@@ -493,7 +493,7 @@ namespace Telnefen.Package.Tool
 
             samples[0].keyframe.outTangent = (samples[1].pos.y - samples[0].pos.y) / (samples[1].keyframe.time - samples[0].keyframe.time);
             keyframes.Add(samples[0].keyframe);
-            for (int i = 1; i < num - 1; i++)
+            for (int i = 1; i < sampleCount - 1; i++)
             {
                 var kfSample = samples[i];
                 var kf = kfSample.keyframe;
@@ -538,8 +538,8 @@ namespace Telnefen.Package.Tool
                     candidateKeyframe = kf;
                 }
             }
-            samples[num - 1].keyframe.inTangent = (samples[num - 1].pos.y - samples[num - 2].pos.y) / (samples[num - 1].keyframe.time - samples[num - 2].keyframe.time);
-            keyframes.Add(samples[num - 1].keyframe);
+            samples[sampleCount - 1].keyframe.inTangent = (samples[sampleCount - 1].pos.y - samples[sampleCount - 2].pos.y) / (samples[sampleCount - 1].keyframe.time - samples[sampleCount - 2].keyframe.time);
+            keyframes.Add(samples[sampleCount - 1].keyframe);
             if (keyframes.Count == 2)
             {
                 if (System.Math.Abs(keyframes[0].value - keyframes[1].value) < Mathf.Abs(m_positionError))
@@ -551,15 +551,15 @@ namespace Telnefen.Package.Tool
             return keyframes;
         }
 
-        static List<Keyframe> TrimScaleKeyframes(AnimationClipCurveData curve)
+        static List<Keyframe> TrimScaleKeyframes(AnimationClipCurveData curveData)
         {
             var keyframes = __keyframes; keyframes.Clear();
 
             float maxValue, minValue, averageValue;
-            var samples = TakeSamples(curve, out maxValue, out minValue, out averageValue);
+            var samples = TakeSamples(curveData, out maxValue, out minValue, out averageValue);
 
-            int level = curve.propertyName.Split('/').Length;
-            int num = samples.Count;
+            int level = curveData.propertyName.Split('/').Length;
+            int sampleCount = samples.Count;
             //add first and last keyframe
             keyframes.Add(samples[0].keyframe);
             bool deferExpend = false;
@@ -568,7 +568,7 @@ namespace Telnefen.Package.Tool
             float prevDiffValue = 0;
             // Scale has no peak or tangent test; only the accumulated offset decides whether a key
             // is kept.
-            for (int i = 1; i < num - 1; i++)
+            for (int i = 1; i < sampleCount - 1; i++)
             {
                 var kfSample = samples[i];
                 var kf = kfSample.keyframe;
@@ -594,7 +594,7 @@ namespace Telnefen.Package.Tool
                     candidateKeyframe = kf;
                 }
             }
-            keyframes.Add(samples[num - 1].keyframe);
+            keyframes.Add(samples[sampleCount - 1].keyframe);
             if (keyframes.Count == 2)
             {
                 if (System.Math.Abs(keyframes[0].value - keyframes[1].value) < Mathf.Abs(m_positionError))
@@ -617,8 +617,8 @@ namespace Telnefen.Package.Tool
             float minV = float.MaxValue;
             float maxV = System.Single.MinValue;
             AnimationCurve curve = curveData.curve;
-            int num = curve.keys.Length;
-            for (int i = 0; i < num; i++)
+            int keyCount = curve.keys.Length;
+            for (int i = 0; i < keyCount; i++)
             {
                 float value = curve.keys[i].value;
                 if (value > maxV)
@@ -637,7 +637,7 @@ namespace Telnefen.Package.Tool
             }
             maxValue = maxV;
             minValue = minV;
-            averageValue = sumValue / num;
+            averageValue = sumValue / keyCount;
             return samples;
         }
 

@@ -407,9 +407,9 @@ namespace Telnefen.Package.Tool
         /// </summary>
         static byte[] Encrypt(byte[] data)
         {
-            byte[] bDelEncode;
-            EncryptUtil.Encrypt(data, out bDelEncode);
-            return bDelEncode;
+            byte[] encryptBuffer;
+            EncryptUtil.Encrypt(data, out encryptBuffer);
+            return encryptBuffer;
         }
 
         static byte[] Decrypt(Stream zIn)
@@ -421,9 +421,9 @@ namespace Telnefen.Package.Tool
 
         static byte[] Decrypt(byte[] data)
         {
-            byte[] bDeltEncode;
-            EncryptUtil.Decrypt(data, out bDeltEncode);
-            return bDeltEncode;
+            byte[] decryptBuffer;
+            EncryptUtil.Decrypt(data, out decryptBuffer);
+            return decryptBuffer;
         }
 
         /// <summary>

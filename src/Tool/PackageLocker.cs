@@ -101,9 +101,9 @@ namespace Telnefen.Package.Tool
                     //log相关：
 
 
-                    string tes = discription + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                    File.AppendAllText(PackageManager.GetSubResourceResAllPath() + "/PkgLog.txt", tes + "\n");
-                    File.AppendAllText(PackageLocker.LocalLogPath, tes + "\n");
+                    string logLine = discription + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    File.AppendAllText(PackageManager.GetSubResourceResAllPath() + "/PkgLog.txt", logLine + "\n");
+                    File.AppendAllText(PackageLocker.LocalLogPath, logLine + "\n");
 
                 }
                 catch (System.Exception e)

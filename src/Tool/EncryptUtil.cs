@@ -399,8 +399,7 @@ namespace Telnefen.Package.Tool
         {
             MemoryStream stream = new MemoryStream();
             Write(stream, zIn);
-            byte[] buffer = Encrypt(stream.ToArray());
-            return buffer;
+            return Encrypt(stream.ToArray());
         }
 
         /// <summary>
@@ -408,24 +407,23 @@ namespace Telnefen.Package.Tool
         /// </summary>
         static byte[] Encrypt(byte[] data)
         {
-            byte[] bDelEncode;
-            EncryptUtil.Encrypt(data, out bDelEncode);
-            return bDelEncode;
+            byte[] encryptBuffer;
+            EncryptUtil.Encrypt(data, out encryptBuffer);
+            return encryptBuffer;
         }
 
         static byte[] Decrypt(Stream zIn)
         {
             MemoryStream stream = new MemoryStream();
             Write(stream, zIn);
-            byte[] buffer = Decrypt(stream.ToArray());
-            return buffer;
+            return Decrypt(stream.ToArray());
         }
 
         static byte[] Decrypt(byte[] data)
         {
-            byte[] bDeltEncode;
-            EncryptUtil.Decrypt(data, out bDeltEncode);
-            return bDeltEncode;
+            byte[] decryptBuffer;
+            EncryptUtil.Decrypt(data, out decryptBuffer);
+            return decryptBuffer;
         }
 
         /// <summary>

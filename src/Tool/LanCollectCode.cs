@@ -38,7 +38,7 @@ namespace Telnefen.Package.Tool
             var isHandle = false;
             for (int i = 0; i < total; i++)
             {
-                EditorUtility.DisplayProgressBar("检查代码中文", files[i], (float)i / (float)total);
+                EditorUtility.DisplayProgressBar("检查代码中文", files[i], (float)i / total);
                 isHandle |= CheckFile(files[i], isLauncher);
             }
             EditorUtility.ClearProgressBar();

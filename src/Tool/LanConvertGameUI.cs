@@ -77,7 +77,7 @@ namespace Telnefen.Package.Tool
             if (uiPathContent.IndexOf("PrefabInstance:") > 0)
             {
                 float start = UnityEngine.Time.realtimeSinceStartup;
-                GameObject uiAsset = AssetDatabase.LoadAssetAtPath<GameObject>(uiPath) as GameObject;
+                GameObject uiAsset = AssetDatabase.LoadAssetAtPath<GameObject>(uiPath);
                 if (uiAsset == null)
                 {
                     UnityEngine.Debug.LogError("读取资源失败： " + uiPath);

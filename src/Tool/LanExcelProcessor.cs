@@ -122,7 +122,7 @@ namespace Telnefen.Package.Tool
             var total = chList.Count;
             for (var i = 0;i<total;i++)
             {
-                EditorUtility.DisplayProgressBar("往翻译库中追加新词", "正在处理的词语:" + chList[i], (float)i / (float)total);
+                EditorUtility.DisplayProgressBar("往翻译库中追加新词", "正在处理的词语:" + chList[i], (float)i / total);
                 // Each word is added in language 0 with its own text as the value.
                 result |= AddValue(chList[i], chList[i], 0, LanguageDefine.LAN_COUNT, isLauncher);
             }

@@ -87,20 +87,17 @@ namespace Telnefen.Package.Tool
             byte[] keyBytes = new byte[keyLenght];
             fs.Read(keyBytes, 0, keyLenght);
             // Encoding.Unicode is UTF-16LE, the same encoding GetBytes uses when writing.
-            string key = Encoding.Unicode.GetString(keyBytes);
-            return key;
+            return Encoding.Unicode.GetString(keyBytes);
         }
 
         private byte[] GetBytes(string value)
         {
-            var bytes = Encoding.Unicode.GetBytes(value);
-            return bytes;
+            return Encoding.Unicode.GetBytes(value);
         }
 
         private byte[] GetBytes(int value)
         {
-            var bytes = BitConverter.GetBytes(value);
-            return bytes;
+            return BitConverter.GetBytes(value);
         }
 
         private void WriteInt(FileStream fs, int value)

@@ -46,16 +46,16 @@ namespace Telnefen.Package.Tool
             return addSuc;
         }
 
-        private bool AddCHToExcel(Dictionary<string, string> lanDict, Dictionary<string, string> sourceDict, bool islauncher)
+        private bool AddCHToExcel(Dictionary<string, string> sourceDict, Dictionary<string, string> excelDict, bool islauncher)
         {
             bool writed = false;
-            var lanenum = lanDict.Keys.GetEnumerator();
-            List<string> addlist = new List<string>(lanDict.Count);
+            var lanenum = sourceDict.Keys.GetEnumerator();
+            List<string> addlist = new List<string>(sourceDict.Count);
             while (lanenum.MoveNext())
             {
                 // Skips empty keys and keys already present, also when present only after trimming
                 // spaces.
-                if (string.IsNullOrEmpty(lanenum.Current) || sourceDict.ContainsKey(lanenum.Current) || sourceDict.ContainsKey(lanenum.Current.Trim()))
+                if (string.IsNullOrEmpty(lanenum.Current) || excelDict.ContainsKey(lanenum.Current) || excelDict.ContainsKey(lanenum.Current.Trim()))
                     continue;
 
                 addlist.Add(lanenum.Current);

@@ -178,7 +178,7 @@ namespace Telnefen.Package.Tool
         // 组合部分string
         private string FixStr(string str)
         {
-            StringBuilder e = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
             if (str == null)
                 return "";
 
@@ -188,12 +188,12 @@ namespace Telnefen.Package.Tool
                     continue;
                 if (str[i] == '\"' && (i == 0 || (i > 0 && str[i - 1] != '\\')))
                 {
-                    e.Append('"');
+                    builder.Append('"');
                     continue;
                 }
-                e.Append(str[i]);
+                builder.Append(str[i]);
             }
-            return e.ToString();
+            return builder.ToString();
         }
     }
 }

@@ -81,13 +81,13 @@ namespace Telnefen.Package.Tool
 
         private string ParseString(FileStream fs)
         {
-            byte[] keyLenghtBytes = new byte[4];
-            fs.Read(keyLenghtBytes, 0, 4);
-            int keyLenght = BitConverter.ToInt32(keyLenghtBytes, 0);
-            byte[] keyBytes = new byte[keyLenght];
-            fs.Read(keyBytes, 0, keyLenght);
+            byte[] lengthBytes = new byte[4];
+            fs.Read(lengthBytes, 0, 4);
+            int length = BitConverter.ToInt32(lengthBytes, 0);
+            byte[] bytes = new byte[length];
+            fs.Read(bytes, 0, length);
             // Encoding.Unicode is UTF-16LE, the same encoding GetBytes uses when writing.
-            return Encoding.Unicode.GetString(keyBytes);
+            return Encoding.Unicode.GetString(bytes);
         }
 
         private byte[] GetBytes(string value)

@@ -81,28 +81,28 @@ namespace Telnefen.Package.Tool
         public Dictionary<string, string> GetAllLangauge(int lan)
         {
             Dictionary<string, string> lanDic = new Dictionary<string, string>();
-            foreach (var i in _dataDict.Keys)
+            foreach (var chKey in _dataDict.Keys)
             {
-                var arr = _dataDict[i];
+                var arr = _dataDict[chKey];
                 if (arr.Length > lan)
                 {
-                    if (!lanDic.ContainsKey(i))
+                    if (!lanDic.ContainsKey(chKey))
                     {
-                        if(_dataDict[i][lan] != null)
+                        if(_dataDict[chKey][lan] != null)
                         {
-                            lanDic.Add(i, _dataDict[i][lan]);
+                            lanDic.Add(chKey, _dataDict[chKey][lan]);
                         }
                         else
                         {
-                            lanDic.Add(i, "");
+                            lanDic.Add(chKey, "");
                         }
                     }
                 }
                 else
                 {
-                    if (!lanDic.ContainsKey(i))
+                    if (!lanDic.ContainsKey(chKey))
                     {
-                        lanDic.Add(i, "");
+                        lanDic.Add(chKey, "");
                     }
                 }
             }

@@ -47,14 +47,14 @@ namespace Telnefen.Package.Tool
         /// <summary>
         /// 记录
         /// </summary>
-        public  void Record(string lan,string prefabname)
+        public  void Record(string chKey,string prefabname)
         {
             // The duplicate check tests the formatted line the list stores, so the same text is
             // recorded once per prefab.
-            var prefixStr = string.Format("Prefab:{0},未找到翻译中文:{1}", prefabname, lan);
+            var prefixStr = string.Format("Prefab:{0},未找到翻译中文:{1}", prefabname, chKey);
             if (!_unFindLanList.Contains(prefixStr))
             {
-                if (HasChinese(lan))
+                if (HasChinese(chKey))
                 {
                     _unFindLanList.Add(prefixStr);
                 }

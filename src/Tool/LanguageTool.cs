@@ -39,19 +39,19 @@ namespace Telnefen.Package.Tool
                     index++;
                     // index is incremented first, so the bar reaches 1 on the last item.
                     EditorUtility.DisplayProgressBar(title, s, index / (float)total);
-                    string s10 = s.Replace("\\", "/");
+                    string resDir = s.Replace("\\", "/");
 
                     //找到最后的目录
-                    resTempPath = s10 + lanDir;
+                    resTempPath = resDir + lanDir;
                 
                     //获取资源下所有资源
-                    List<string> prefabs = Utils.GetFiles(s10, "*.prefab", SearchOption.AllDirectories);
-                    foreach (var u in prefabs)
+                    List<string> prefabs = Utils.GetFiles(resDir, "*.prefab", SearchOption.AllDirectories);
+                    foreach (var prefabPath in prefabs)
                     {
-                        // Replace hits every occurrence of s10 in the path, not only the leading one.
-                        var newPath = u.Replace(s10, resTempPath);
+                        // Replace hits every occurrence of resDir in the path, not only the leading one.
+                        var newPath = prefabPath.Replace(resDir, resTempPath);
                         //界面迁移到特殊临时目录
-                        if (u.IndexOf("/Form/") == -1)
+                        if (prefabPath.IndexOf("/Form/") == -1)
                         {
                             continue;
                         }
@@ -64,7 +64,7 @@ namespace Telnefen.Package.Tool
                         DeleteFile(newPath);
 
                         //拷贝到目标目录
-                        File.Copy(u, newPath, true);
+                        File.Copy(prefabPath, newPath, true);
                     }
                 }
 

@@ -152,7 +152,7 @@ namespace Telnefen.DIY
 			bool succ = false;
 
 			ScriptableObject scriptableObject = null;
-			GameObject target2 = null;
+			GameObject tempGo = null;
 			if(Register.CreateScriptableObject != null)
 			{
 				GameObject prefab = UnityEditor.AssetDatabase.LoadAssetAtPath(path, typeof(GameObject)) as GameObject;
@@ -165,7 +165,7 @@ namespace Telnefen.DIY
 					// The result is read as [0] ScriptableObject and [1] GameObject.
 					object[] valArray = Register.CreateScriptableObject(prefab, false,  BasePkg.GetTempPath(path));
 					scriptableObject = valArray[0] as ScriptableObject;
-					target2 = valArray[1] as GameObject;
+					tempGo = valArray[1] as GameObject;
 				}
 			}
 			if (scriptableObject != null)
@@ -180,7 +180,7 @@ namespace Telnefen.DIY
 
 				succ = BuildAssetBundle(assetPath, OutPath, target);
 
-				if (target2 != null) UnityEngine.Object.DestroyImmediate(target2);
+				if (tempGo != null) UnityEngine.Object.DestroyImmediate(tempGo);
 				UnityEngine.Object.DestroyImmediate(scriptableObject);
 				UnityEditor.AssetDatabase.DeleteAsset(assetPath);
 			}
@@ -228,25 +228,25 @@ namespace Telnefen.DIY
 			originPath = PackageManager.CheckChannelPath(originPath);
 			// originPath must contain '/'. Build targets other than the four below never skip
 			// anything.
-			string room = originPath.Substring(0, originPath.LastIndexOf('/'));
+			string fileDir = originPath.Substring(0, originPath.LastIndexOf('/'));
 			string fileName = originPath.Substring(originPath.LastIndexOf("/") + 1);
-			bool outV = false;
+			bool skip = false;
 			switch ( PackageManager.BuildTarget ) {
 			case BuildTarget.Android:
-					outV = SkipFile(originPath, room, fileName, "Android");
+					skip = SkipFile(originPath, fileDir, fileName, "Android");
 					break;
 			case BuildTarget.iOS:
-					outV = SkipFile(originPath, room, fileName, "IOS");
+					skip = SkipFile(originPath, fileDir, fileName, "IOS");
 					break;
 			case BuildTarget.WebGL:
-					outV = SkipFile(originPath, room, fileName, "WebPlayer");
+					skip = SkipFile(originPath, fileDir, fileName, "WebPlayer");
 					break;
 			case BuildTarget.StandaloneWindows:
-					outV = SkipFile(originPath, room, fileName, "Windows");
+					skip = SkipFile(originPath, fileDir, fileName, "Windows");
 					break;
 			}
 
-			return outV;
+			return skip;
 		}
 
         public static string GetSavePath(string originPath, string targetRootDir)
@@ -425,7 +425,7 @@ namespace Telnefen.DIY
         {
             if (assetPath.Length > CN_ASSETS_HEAD.Length)
             {
-                bool isFirstBrace = true;
+                bool hasAssetsHead = true;
                 for (int i = 0; i < CN_ASSETS_HEAD.Length; i++)
                 {
                     // Each position accepts either of two characters, so "Assets/" and "assets\"
@@ -433,11 +433,11 @@ namespace Telnefen.DIY
                     // is returned unchanged.
                     if (assetPath[i] != CN_ASSETS_HEAD[i][0] && assetPath[i] != CN_ASSETS_HEAD[i][1])
                     {
-                        isFirstBrace = false;
+                        hasAssetsHead = false;
                         break;
                     }
                 }
-                if (isFirstBrace)
+                if (hasAssetsHead)
                 {
                     assetPath = assetPath.Substring(CN_ASSETS_HEAD.Length);
                 }

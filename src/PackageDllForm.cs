@@ -53,8 +53,8 @@ namespace Telnefen.Package
         void OnGUI()
         {
             GUILayout.Space(20);
-            // The shared skin is changed here and restored at 374, so the alignment does not leak
-            // into other GUI drawing.
+            // The shared skin is changed here and restored at the end of OnGUI, so the alignment does
+            // not leak into other GUI drawing.
             TextAnchor align = GUI.skin.label.alignment;
             GUI.skin.label.alignment = TextAnchor.MiddleLeft;
             GUILayout.BeginHorizontal();

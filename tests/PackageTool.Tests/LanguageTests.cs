@@ -145,8 +145,7 @@ namespace PackageTool.Tests
                 try
                 {
                     Menu("PackageTool/转语言/EN");
-                    for (int i = 0; i < 50 && EditorApplication.update != null; i++)
-                        EditorApplication.update();
+                    Workspace.Run();
                 }
                 finally
                 {
@@ -178,11 +177,7 @@ namespace PackageTool.Tests
                 UnityYaml.Hierarchy("Assets/GameAssets/Resources/GameUI/Base/Font/UINewMainFont.prefab", UnityYaml.Guid("a3"), "UINewMainFont");
                 try
                 {
-                    string log = Menu("PackageTool/转语言/TH") + Workspace.Captured(() =>
-                    {
-                        for (int i = 0; i < 50 && EditorApplication.update != null; i++)
-                            EditorApplication.update();
-                    });
+                    string log = Menu("PackageTool/转语言/TH") + Workspace.Captured(Workspace.Run);
                     Assert.Contains("打包失败：改变Font的语言失败", log);
                     Assert.Equal(PackageState.Error, PackageManager.PackageState);
                 }

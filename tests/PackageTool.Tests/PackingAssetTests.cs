@@ -56,13 +56,6 @@ namespace PackageTool.Tests
 
         // ---- helpers ----
 
-        private static void Run()
-        {
-            for (int i = 0; i < 500 && EditorApplication.update != null; i++)
-                EditorApplication.update();
-            Assert.Null(EditorApplication.update);
-        }
-
 
         private static string[] Bundle(string asset)
         {
@@ -138,7 +131,7 @@ namespace PackageTool.Tests
             Anim(Raw + "player/player_3/animation/lost.anim", "m_LocalPosition.y|Bip|4|0:0,1:2");
 
             Workspace.Menu("PackageTool/打包玩家动作");
-            Run();
+            Workspace.Run();
 
             string out0 = Res + "Animation/player/player_0/animation/";
             Assert.Equal("0:0,0.2:0.008,0.3:0.5,0.4:1.235", Keys(out0 + "player_0_run.anim", "m_LocalPosition.x"));
@@ -187,10 +180,10 @@ namespace PackageTool.Tests
             Register.SetBuildTarget(BuildTarget.StandaloneWindows);
             Assert.Equal((int)BuildTarget.StandaloneWindows, PlayerPrefs.GetInt("BuildTarget", 0));
             Workspace.Menu("PackageTool/打包玩家动作");
-            Run();
+            Workspace.Run();
             PackageManager.AddResource(Texture.CreateIns(new List<string> { variant, common, other, plain }));
             PackageManager.Start();
-            Run();
+            Workspace.Run();
 
             string saved = Res + "Animation/player/player_0/animation/player_0_run.anim";
             Assert.Equal("0:0,0.1:0.004,0.2:0.008,0.3:0.5,0.4:1.23456", Keys(saved, "m_LocalPosition.x"));
@@ -215,9 +208,9 @@ namespace PackageTool.Tests
             File1(Raw + "vfx/fxresources/texture/local/ch/word.png");
 
             Workspace.Menu("PackageTool/打包Texture/EN");
-            Run();
+            Workspace.Run();
             Workspace.Menu("PackageTool/打包VFXTexture/EN");
-            Run();
+            Workspace.Run();
 
             Assert.Equal(new[] { icon }, Bundle(icon));
             Assert.Equal(new[] { en }, Bundle(en));
@@ -231,7 +224,7 @@ namespace PackageTool.Tests
             Workspace.Menu("PackageTool/打包Texture/EN");
             EditorApplication.update();
             File.Delete(icon);
-            Run();
+            Workspace.Run();
             Assert.Equal(PackageState.Error, PackageManager.PackageState);
         }
 
@@ -251,7 +244,7 @@ namespace PackageTool.Tests
                 foreach (var job in new[] { "模型", "VFX", "TimeLine", "Shader" })
                 {
                     Workspace.Menu("PackageTool/打包" + job);
-                    Run();
+                    Workspace.Run();
                 }
             });
 
@@ -278,7 +271,7 @@ namespace PackageTool.Tests
             var checkedUI = new List<string>();
             Register.NewCheckUITexture = f => { checkedUI.Add(f); return true; };
             Workspace.Menu("PackageTool/打包选中的资源/CH");
-            Run();
+            Workspace.Run();
             Assert.Empty(AllBundles());
 
             string hero = Go(Res + "Prefab/Role/hero.prefab");
@@ -291,7 +284,7 @@ namespace PackageTool.Tests
                 .Select(AssetDatabase.LoadMainAssetAtPath).ToArray();
 
             Workspace.Menu("PackageTool/打包选中的资源/EN");
-            Run();
+            Workspace.Run();
 
             string clip = Res + "Animation/player/player_0/animation/player_0_run.anim";
             Assert.Equal(new[] { Res + "Prefab/Role/Temp/hero_ScriptableObject.asset" }, Bundle(hero));
@@ -325,10 +318,10 @@ namespace PackageTool.Tests
             string log = Workspace.Captured(() =>
             {
                 Workspace.Menu("PackageTool/打包选择一个列表文件/CH");
-                Run();
+                Workspace.Run();
                 EditorUtility.NextOpenFilePath = Path.GetFullPath("../list.txt");
                 Workspace.Menu("PackageTool/打包选择一个列表文件/CH");
-                Run();
+                Workspace.Run();
             });
 
             Assert.Contains("没有找到文本文件", log);
@@ -345,7 +338,7 @@ namespace PackageTool.Tests
                 File.WriteAllLines("../list.txt", new[] { line });
                 PackageLocker.WritePkgProgress<CodeAndDllPackage>();
                 EditorUtility.NextOpenFilePath = Path.GetFullPath("../list.txt");
-                Assert.Contains("开始需要打代码", Workspace.Captured(() => { Workspace.Menu("PackageTool/打包选择一个列表文件/CH"); Run(); }));
+                Assert.Contains("开始需要打代码", Workspace.Captured(() => { Workspace.Menu("PackageTool/打包选择一个列表文件/CH"); Workspace.Run(); }));
             }
         }
 
@@ -361,15 +354,15 @@ namespace PackageTool.Tests
             string clip = Res + "Animation/player/player_0/animation/player_0_run.anim";
 
             Prefab.PackageOne(hero);
-            Run();
+            Workspace.Run();
             VFX.PackageOne(fx, "CH");
-            Run();
+            Workspace.Run();
             TimeLine.PackageList(new List<string> { a, b });
-            Run();
+            Workspace.Run();
             ShaderPackage.PackageOne(factory, "CH");
-            Run();
+            Workspace.Run();
             PlayerAnimClip.Package(new List<string> { clip });
-            Run();
+            Workspace.Run();
 
             Assert.Equal(new[] { Res + "Prefab/Role/Temp/hero_ScriptableObject.asset" }, Bundle(hero));
             Assert.Equal(new[] { Res + "VFX/Temp/fx_ScriptableObject.asset" }, Bundle(fx));

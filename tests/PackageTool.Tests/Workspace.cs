@@ -46,6 +46,14 @@ namespace PackageTool.Tests
                 .Single(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == path)).Invoke(null, null);
         }
 
+        /// <summary>Ticks the editor update loop until nothing is subscribed to it.</summary>
+        public static void Run()
+        {
+            for (int i = 0; i < 500 && EditorApplication.update != null; i++)
+                EditorApplication.update();
+            Assert.Null(EditorApplication.update);
+        }
+
         /// <summary>What the action printed (the stand-in's log).</summary>
         public static string Captured(Action action)
         {
